@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using GALREVAN.Framework.Entities.Metadata;
+using GALREVAN.Framework.ElasticSearch;
+using GALREVAN.NewsMng.Business.Models;
+using GALREVAN.NewsMng.Business.Entities;
+using GALREVAN.SearchService.Business;
+using GALREVAN.SearchService.Entities;
+using GALREVAN.FlatNodeMng.Business.Models;
+using GALREVAN.Metadata.Models;
+
+namespace GALREVAN.NewsMng.SearchBusiness
+{
+    public class CategorySearchDocumentConverter : ContentBaseSearchDocumentConverter<CategoryBaseModel>, ISearchDocumentConverter<CategoryBaseModel>
+    {
+        public CategorySearchDocumentConverter(ISearchDocumentBuilder<CategoryBaseModel> searchDocumentBuilder, ISearchObjectGetterService<CategoryBaseModel> searchObjectGetterService) : base(searchDocumentBuilder, searchObjectGetterService)
+        {
+        }
+
+      protected override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, CategoryBaseModel item)
+      {
+
+        await base.BuildAdditionProperties(doc, item);
+        TryAddProps(doc.AdditionProperties, "SortOrder", item.Order);
+        TryAddProps(doc.AdditionProperties, "StatusObj", ((int)item.StatusObj).ToString());
+        TryAddProps(doc.AdditionProperties, "c_left", item.c_left);
+        TryAddProps(doc.AdditionProperties, "c_right", item.c_right);
+        TryAddProps(doc.AdditionProperties, "c_level", item.c_level);
+        TryAddProps(doc.AdditionProperties, "Code", item.Code);
+        TryAddProps(doc.AdditionProperties, "Name", item.Name);
+        TryAddProps(doc.AdditionProperties, "DisplayName", item.DisplayName);
+        TryAddProps(doc.AdditionProperties, "Detail", item.Detail);
+        TryAddProps(doc.AdditionProperties, "Description", item.Description);
+        TryAddProps(doc.AdditionProperties, "IsActive", item.IsActive);
+        TryAddProps(doc.AdditionProperties, "Order", item.Order);
+        TryAddProps(doc.AdditionProperties, "IsSearchable", item.IsSearchable);
+        if (item.ParentId != null)
+        {
+          TryAddProps(doc.AdditionProperties, "ParentId", item.ParentId);
+        }
+        else
+        {
+          string key = ElasticUtils.BuildKey("ParentId");
+          doc.AdditionProperties.Add(key, Guid.Empty);
+        }
+
+
+
+      }
+
+      protected override async Task BuildMetadataContent(SearchDocumentResponseModel doc, CategoryBaseModel item)
+        {
+            Dictionary<string, object> metadata = new Dictionary<string, object>();
+            if (item is IMetadataContentObjs metaObj && metaObj.MetadataContentObjs != null && metaObj.MetadataContentObjs.Any())
+            {
+                foreach (var x in metaObj.MetadataContentObjs)
+                    metadata.Add(x.FieldName, x.FieldValues);
+            }
+            if (item is IMetadataObjs objInfo && objInfo.MetadataObjs != null && objInfo.MetadataObjs.Any())
+            {
+                foreach (var x in objInfo.MetadataObjs)
+                {
+                    metadata.Add(x.FieldName, x.FieldValues);
+                }
+            }
+            if (item.MetadataContentObjs != null && item.MetadataContentObjs.Count > 0)
+            {
+                var mDocTypeSysParam = item.MetadataContentObjs.FirstOrDefault(x => x.FieldName == "TypeSysParam");
+
+                if (mDocTypeSysParam != null)
+                {
+                    var mDocTypeSysParamValue = mDocTypeSysParam?.FieldValues ?? string.Empty;
+                    metadata.Add("TypeSysParam", mDocTypeSysParamValue.ToString());
+                }
+
+
+            }
+            doc.Metadata = metadata;
+            await Task.Delay(0);
+        }
+
+        public override async Task<CategoryBaseModel> ConvertToObject(SearchDocumentResponseModel document)
+        {
+            var item = await base.ConvertToObject(document);
+
+            if (document.AdditionProperties.TryGetValue("c_left", out var c_left_obj) && int.TryParse(c_left_obj.ToString(), out var c_left))
+            {
+                item.c_left = c_left;
+            }
+
+            if (document.AdditionProperties.TryGetValue("c_right", out var c_right_obj) && int.TryParse(c_right_obj.ToString(), out var c_right))
+            {
+                item.c_right = c_right;
+            }
+
+            if (document.AdditionProperties.TryGetValue("c_level", out var c_level_obj) && int.TryParse(c_level_obj.ToString(), out var c_level))
+            {
+                item.c_level = c_level;
+            }
+
+            if (document.AdditionProperties.TryGetValue("Code", out var Code_obj) && !string.IsNullOrEmpty(Code_obj.ToString()))
+            {
+                item.Code = Code_obj.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue("Name", out var Name_obj) && !string.IsNullOrEmpty(Name_obj.ToString()))
+            {
+                item.Name = Name_obj.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue("DisplayName", out var DisplayName_obj) && !string.IsNullOrEmpty(DisplayName_obj.ToString()))
+            {
+                item.DisplayName = DisplayName_obj.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue("Detail", out var Detail_obj) && !string.IsNullOrEmpty(Detail_obj.ToString()))
+            {
+                item.Detail = Detail_obj.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue("Description", out var Description_obj) && !string.IsNullOrEmpty(Description_obj.ToString()))
+            {
+                item.Description = Description_obj.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue("IsActive", out var IsActive_obj) && bool.TryParse(IsActive_obj.ToString(), out var IsActive))
+            {
+                item.IsPublish = IsActive;
+            }
+
+            return item;
+        }
+    }
+}

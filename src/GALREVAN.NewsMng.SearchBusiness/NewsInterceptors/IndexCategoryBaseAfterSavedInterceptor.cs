@@ -1,0 +1,12 @@
+using GALREVAN.NewsMng.Business;
+using GALREVAN.NewsMng.Business.Models;
+
+namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
+{
+    public class IndexCategoryBaseAfterSavedInterceptor : IndexContentBaseAfterSavedInterceptor<CategoryBaseModel, CategoryQueryModel>, ICategoryAfterSavedInterceptor
+    {
+        public IndexCategoryBaseAfterSavedInterceptor(IContentBaseIndexer<CategoryBaseModel, CategoryQueryModel> contentIndexer) : base(contentIndexer)
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using GALREVAN.Framework.Business;
+using GALREVAN.NewsMng.Business;
+using GALREVAN.NewsMng.Business.Models;
+
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
+{
+    public class IndexArticleAfterDeletedInterceptor: IndexContentBaseAfterDeletedInterceptor<ArticleBaseModel,ArticleQueryModel>, IArticleAfterDeletedInterceptor
+    {
+        public IndexArticleAfterDeletedInterceptor(IContentBaseIndexer<ArticleBaseModel,ArticleQueryModel> contentIndexer) : base(contentIndexer)
+        {
+        }
+    }
+}

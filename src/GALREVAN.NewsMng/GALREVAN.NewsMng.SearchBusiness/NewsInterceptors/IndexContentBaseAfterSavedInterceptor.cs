@@ -1,0 +1,27 @@
+using System.Threading.Tasks;
+using Hangfire;
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Business.Interceptors;
+using GALREVAN.NewsMng.Business;
+using GALREVAN.NewsMng.Business.Models;
+using System;
+
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
+{
+    public class IndexContentBaseAfterSavedInterceptor<T, Q> where T : ContentBaseModel where Q : ContentQueryModel
+    {
+        private readonly IContentBaseIndexer<T, Q> _contentIndexer;
+        public virtual int Order { get; set; } = 997;
+
+        public IndexContentBaseAfterSavedInterceptor(IContentBaseIndexer<T, Q> contentIndexer)
+        {
+            _contentIndexer = contentIndexer;
+        }
+
+        public virtual async Task Intercept(Guid applicationId, T oldContentModel, T contentModel, RequestUser actor)
+        {
+            BackgroundJob.Enqueue(() => _contentIndexer.Index(applicationId,contentModel)); //Background Task
+        }
+
+    }
+}

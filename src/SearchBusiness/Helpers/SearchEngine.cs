@@ -1,0 +1,7 @@
+namespace GALREVAN.NewsMng.SearchBusiness.Helpers
+{
+    public class SearchEngine
+    {
+        public bool UseSearchEngine { get; set; }
+    }
+}
