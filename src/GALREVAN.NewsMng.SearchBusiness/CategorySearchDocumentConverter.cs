@@ -5,10 +5,8 @@ using System.Threading.Tasks;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.NewsMng.Business.Models;
-using GALREVAN.NewsMng.Business.Entities;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.FlatNodeMng.Business.Models;
 using GALREVAN.Metadata.Models;
 
 namespace GALREVAN.NewsMng.SearchBusiness

@@ -11,7 +11,6 @@ using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.Hangfire;
 using GALREVAN.NewsMng.Business;
-using GALREVAN.NewsMng.Business.Jobs;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.NewsMng.Entities;
 using GALREVAN.NewsMng.SearchBusiness.Helpers;

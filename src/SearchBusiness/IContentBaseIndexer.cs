@@ -1,14 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using GALREVAN.NewsMng.SearchBusiness.Models;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.ElasticSearch.Models;
 using GALREVAN.NewsMng.Business.Models;
-using SearchTagModel = GALREVAN.NewsMng.SearchBusiness.Models.SearchTagModel;
-using GALREVAN.NewsMng.Business.SearchMovies;
-using GALREVAN.NewsMng.Business.Services;
-using GALREVAN.NewsMng.Business.Managements;
 
 namespace GALREVAN.NewsMng.SearchBusiness
 {

@@ -7,7 +7,6 @@ using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Helpers;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.NewsMng.Entities;
-using GALREVAN.NewsMng.Entities.Enums;
 using GALREVAN.NewsMng.SearchBusiness.Helpers;
 using GALREVAN.Portal.Common;
 using GALREVAN.Portal.Common.Enums.Articles;

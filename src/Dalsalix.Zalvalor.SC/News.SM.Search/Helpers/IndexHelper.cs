@@ -9,7 +9,6 @@ using GALREVAN.SearchService.Common.Helper;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.SearchService.Business.Core;
 using Newtonsoft.Json;
-using GALREVAN.Metadata.Models.Enums;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.Framework.ElasticSearch;

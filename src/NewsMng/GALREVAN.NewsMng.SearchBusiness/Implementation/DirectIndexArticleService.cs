@@ -7,7 +7,6 @@ using GALREVAN.SearchService.Entities;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using GALREVAN.Framework.Common;
-using GALREVAN.SearchService.Business.Helpers;
 using System;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.NodeMng.Business;
