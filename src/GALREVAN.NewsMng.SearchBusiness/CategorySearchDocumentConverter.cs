@@ -8,13 +8,17 @@ using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.Metadata.Models;
+using GALREVAN.PortalNewsMng.Business.Models;
 
 namespace GALREVAN.NewsMng.SearchBusiness
 {
     public class CategorySearchDocumentConverter : ContentBaseSearchDocumentConverter<CategoryBaseModel>, ISearchDocumentConverter<CategoryBaseModel>
     {
-        public CategorySearchDocumentConverter(ISearchDocumentBuilder<CategoryBaseModel> searchDocumentBuilder, ISearchObjectGetterService<CategoryBaseModel> searchObjectGetterService) : base(searchDocumentBuilder, searchObjectGetterService)
+        private readonly GALREVAN.UrlMng.Business.IUrlMngService _urlMngService;
+
+        public CategorySearchDocumentConverter(GALREVAN.UrlMng.Business.IUrlMngService urlMngService, ISearchDocumentBuilder<CategoryBaseModel> searchDocumentBuilder, ISearchObjectGetterService<CategoryBaseModel> searchObjectGetterService) : base(searchDocumentBuilder, searchObjectGetterService)
         {
+            _urlMngService = urlMngService;
         }
 
       protected override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, CategoryBaseModel item)
@@ -43,6 +47,42 @@ namespace GALREVAN.NewsMng.SearchBusiness
           string key = ElasticUtils.BuildKey("ParentId");
           doc.AdditionProperties.Add(key, Guid.Empty);
         }
+
+        var props = doc.AdditionProperties;
+
+        // Build breadcrumb
+        var breadCrumbs = new List<PortalCategoryBreadcrumbModel>();
+        var names = item.CompleteName?.Split("/");
+        var codes = item.CompleteCode?.Split("/");
+        var paths = item.CompletePath?.Split("/");
+        if (names != null && codes != null && paths != null)
+        {
+          for (var i = 0; i < paths.Length - 1; i++)
+          {
+            var categoryUrl = await _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, paths[i]);
+            if (categoryUrl != null)
+            {
+              breadCrumbs.Add(new PortalCategoryBreadcrumbModel
+              {
+                Id = paths[i],
+                Code = codes[i],
+                Name = names[i],
+                Url = categoryUrl.Uri,
+                Order = i
+              });
+            }
+          }
+
+          breadCrumbs.Add(new PortalCategoryBreadcrumbModel
+          {
+            Id = paths[^1],
+            Code = codes[^1],
+            Name = names[^1],
+            Url = string.Empty
+          });
+        }
+
+        TryAddProps(props, "Breadcrumb", breadCrumbs);
 
 
 

@@ -57,7 +57,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             }
 
             var searchSettings = _searchSettingResolver.GetSetting(applicationId.ToString());
-            if (searchSettings == null && !_searchEngine.UseSearchEngine)
+            if (searchSettings == null || !_searchEngine.UseSearchEngine)
             {
                 return await base.ListAllAsync(applicationId, queryModel);
             }
@@ -83,7 +83,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             }
 
             var searchSettings = _searchSettingResolver.GetSetting(applicationId.ToString());
-            if (searchSettings == null && !_searchEngine.UseSearchEngine)
+            if (searchSettings == null || !_searchEngine.UseSearchEngine)
             {
                 return await base.GetAllAsync(applicationId, queryModel);
             }
@@ -108,7 +108,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             }
 
             var searchSettings = _searchSettingResolver.GetSetting(applicationId.ToString());
-            if (searchSettings == null && !_searchEngine.UseSearchEngine)
+            if (searchSettings == null || !_searchEngine.UseSearchEngine)
             {
                 return await base.GetCountAsync(applicationId, queryModel);
             }

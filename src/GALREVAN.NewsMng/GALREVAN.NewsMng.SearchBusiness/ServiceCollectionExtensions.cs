@@ -52,6 +52,13 @@ namespace GALREVAN.NewsMng.SearchBusiness
             services.AddScoped<IArticleCategoryRelationAfterSavedInterceptor, IndexArticleAfterSaveArticleCategoryRelationInterceptor>();
             services.AddScoped<IArticleCategoryRelationAfterDeleteInterceptor, IndexArticleAfterDeletedArticleCategoryRelationInterceptor>();
 
+            services.AddHttpClient<IArticleAfterSavedInterceptor, GenerateHtmlArticleAfterSavedInterceptor>();
+            services.AddHttpClient<GenerateHtmlArticleAfterSavedInterceptor>();
+            services.AddHttpClient<IArticleCategoryRelationAfterSavedInterceptor, GenerateHtmlArticleRelationAfterSavedInterceptor>();
+            services.AddHttpClient<GenerateHtmlArticleRelationAfterSavedInterceptor>();
+            services.AddHttpClient<IArticleCategoryRelationAfterDeleteInterceptor, GenerateHtmlArticleRelationAfterDeleteInterceptor>();
+            services.AddHttpClient<GenerateHtmlArticleRelationAfterDeleteInterceptor>();
+
             return services;
         }
     }

@@ -10,6 +10,7 @@ using GALREVAN.NewsMng.Entities;
 using GALREVAN.NewsMng.SearchBusiness.Helpers;
 using GALREVAN.Portal.Common;
 using GALREVAN.Portal.Common.Enums.Articles;
+using GALREVAN.PortalNewsMng.Business.Models;
 using System.Linq;
 
 namespace GALREVAN.NewsMng.SearchBusiness;
@@ -19,10 +20,12 @@ public class ArticleSearchDocumentConverter :
     ISearchDocumentConverter<ArticleBaseModel>
 {
     private readonly IArticleCategoryRelationRepository _articleCategoryRelationRepository;
+    private readonly GALREVAN.UrlMng.Business.IUrlMngService _urlMngService;
 
     public ArticleSearchDocumentConverter(IArticleCategoryRelationRepository articleCategoryRelationRepository, GALREVAN.UrlMng.Business.IUrlMngService urlMngService, ISearchDocumentBuilder<ArticleBaseModel> searchDocumentBuilder, ISearchObjectGetterService<ArticleBaseModel> searchObjectGetterService) : base(searchDocumentBuilder, searchObjectGetterService)
     {
         _articleCategoryRelationRepository = articleCategoryRelationRepository;
+        _urlMngService = urlMngService;
     }
 
     protected override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, ArticleBaseModel item)
@@ -152,6 +155,34 @@ public class ArticleSearchDocumentConverter :
         }
 
         TryAddProps(props, "RelatedRoleCode", item?.RelatedRoleCode ?? string.Empty);
+
+        var keyTmp = string.Empty;
+
+        // Build breadcrumb
+        keyTmp = "CategoryBreadcrumb";
+        var categoryBreadcrumbs = new List<PortalCategoryBreadcrumbModel>();
+        var articleCategoryRelations = await _articleCategoryRelationRepository.ListAllAsync(item.ApplicationId,
+            new ArticleObjectRelationQueryModel { ArticleIds = (new[] { item.Id }) });
+        if (articleCategoryRelations != null && articleCategoryRelations.Any())
+        {
+            var mainArticleCategoryRelation = articleCategoryRelations.FirstOrDefault(x => x.IsMainCategory == true);
+            if (mainArticleCategoryRelation != null)
+            {
+                var categoryUrl = await _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, mainArticleCategoryRelation.ObjectId.ToString());
+                if (categoryUrl != null)
+                {
+                    categoryBreadcrumbs.Add(new PortalCategoryBreadcrumbModel
+                    {
+                        Id = mainArticleCategoryRelation.ObjectId.ToString(),
+                        Code = mainArticleCategoryRelation.RelatedObj2.ObjectCode,
+                        Name = mainArticleCategoryRelation.RelatedObj2.ObjectName,
+                        Url = categoryUrl.Uri
+                    });
+                }
+            }
+        }
+
+        TryAddProps(props, keyTmp, categoryBreadcrumbs);
     }
 
     public override async Task<ArticleBaseModel> ConvertToObject(SearchDocumentResponseModel document)
@@ -434,7 +465,7 @@ public class ArticleSearchDocumentConverter :
         if (relatedLinks.Any()) x.SetRelatedLinks(relatedLinks);
 
         var relatedVideoLinks = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedVideoLinks");
-        if (relatedVideoLinks.Any()) x.SetRelatedLinks(relatedLinks);
+        if (relatedVideoLinks.Any()) x.SetVideoLinks(relatedVideoLinks);
 
         var relatedMediaFiles = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedMediaFiles");
         if (relatedMediaFiles.Any()) x.SetRelatedMediaFiles(relatedMediaFiles);
