@@ -398,7 +398,7 @@ namespace GALREVAN.NewsMng.Business
 
     public class ArticleCategoryRelationRepository : IArticleCategoryRelationRepository
     {
-        private readonly ConcurrentDictionary<(Guid, Guid, Guid), ArticleCategoryRelationEntity> _relations = new ConcurrentDictionary<(Guid, Guid, Guid), ArticleCategoryRelationEntity>();
+        private readonly ConcurrentDictionary<(Guid, Guid, Guid, string), ArticleCategoryRelationEntity> _relations = new ConcurrentDictionary<(Guid, Guid, Guid, string), ArticleCategoryRelationEntity>();
 
         public Task<IEnumerable<ArticleCategoryRelationEntity>> GetByArticleAsync(Guid applicationId, Guid articleId)
         {
@@ -416,7 +416,7 @@ namespace GALREVAN.NewsMng.Business
             foreach (var relation in relations)
             {
                 relation.ApplicationId = applicationId;
-                _relations[(applicationId, relation.ArticleId, relation.ObjectId)] = relation;
+                _relations[(applicationId, relation.ArticleId, relation.ObjectId, relation.RelationType)] = relation;
             }
             return Task.CompletedTask;
         }
@@ -425,7 +425,7 @@ namespace GALREVAN.NewsMng.Business
         {
             foreach (var relation in relations)
             {
-                _relations.TryRemove((applicationId, relation.ArticleId, relation.ObjectId), out _);
+                _relations.TryRemove((applicationId, relation.ArticleId, relation.ObjectId, relation.RelationType), out _);
             }
             return Task.CompletedTask;
         }
