@@ -58,9 +58,16 @@ namespace Elasticsearch.StandIn
                 var body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
                 int status;
                 JsonNode answer;
-                lock (_indices)
+                try
                 {
-                    (status, answer) = Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath.Trim('/').Split('/'), body);
+                    lock (_indices)
+                    {
+                        (status, answer) = Handle(context.Request.HttpMethod, context.Request.Url.AbsolutePath.Trim('/').Split('/'), body);
+                    }
+                }
+                catch (Exception e)
+                {
+                    (status, answer) = (400, new JsonObject { ["error"] = new JsonObject { ["type"] = "parsing_exception", ["reason"] = e.Message }, ["status"] = 400 });
                 }
                 var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
                 context.Response.StatusCode = status;
@@ -221,7 +228,7 @@ namespace Elasticsearch.StandIn
                         && should.Count(x => Matches(x, source)) >= required;
                 case "nested":
                     var path = (string)body["path"];
-                    return Values(source, path).Any(element => Matches(body["query"], WithElement(source, path, element)));
+                    return Values(source, path).Where(x => x != null).Any(element => Matches(body["query"], WithElement(source, path, element)));
                 case "exists":
                     return Values(source, (string)body["field"]).Any(x => x != null);
             }
