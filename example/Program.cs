@@ -52,13 +52,14 @@ namespace Example
             return builder.Build();
         }
 
-        // Waits until Hangfire has no job waiting or running.
+        // Waits until Hangfire has had no job waiting or running for two looks in a row.
         public static async Task WaitForJobsAsync()
         {
             var monitor = JobStorage.Current.GetMonitoringApi();
-            for (var i = 0; i < 300 && monitor.EnqueuedCount("default") + monitor.ProcessingCount() > 0; i++)
+            for (int i = 0, idle = 0; i < 300 && idle < 2; i++)
             {
-                await Task.Delay(100);
+                await Task.Delay(50);
+                idle = monitor.EnqueuedCount("default") + monitor.ProcessingCount() > 0 ? 0 : idle + 1;
             }
         }
 
