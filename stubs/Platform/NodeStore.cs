@@ -9,7 +9,6 @@ namespace GALREVAN.FileManagementService.Entities.Enums
 {
     public enum NodeTypeEnum
     {
-        Folder = 0,
         File = 1
     }
 }
@@ -60,7 +59,6 @@ namespace GALREVAN.FileManagementService.Models
 
     public class NodeModel
     {
-        public Guid Id { get; set; }
         public string Code { get; set; }
         public List<MetadataObj> MetadataObj { get; set; }
     }
@@ -131,7 +129,7 @@ namespace GALREVAN.FileManagementService.Business
         public Task<IEnumerable<NodeModel>> ListAllAsync(Guid applicationId, NodeQueryModel queryModel)
         {
             var nodes = _nodeService.ListAll(applicationId).Where(x => queryModel.Codes == null || queryModel.Codes.Contains(x.Code));
-            return Task.FromResult<IEnumerable<NodeModel>>(nodes.Select(x => new NodeModel { Id = x.Id, Code = x.Code, MetadataObj = x.MetadataObjs }).ToList());
+            return Task.FromResult<IEnumerable<NodeModel>>(nodes.Select(x => new NodeModel { Code = x.Code, MetadataObj = x.MetadataObjs }).ToList());
         }
     }
 }

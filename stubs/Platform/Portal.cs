@@ -47,9 +47,7 @@ namespace GALREVAN.Portal.Common.Enums.Articles
     public enum ArticleContentType
     {
         Normal = 0,
-        Photo = 1,
-        Video = 2,
-        Audio = 3
+        Video = 1
     }
 }
 
