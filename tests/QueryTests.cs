@@ -76,7 +76,11 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
             election.ACLObject = new ACLObject { ACLItems = new List<ACLItem> { new ACLItem { ObjectId = "u1", ObjectCode = "lan", ObjectType = ObjectType.User } } };
             var hidden = host.Article("Hidden draft");
             hidden.IsPublish = false;
+            var file = host.Article("Attached file");
             await host.IndexAsync(autumn, election, hidden);
+            var fileDocument = await host.Get<GALREVAN.SearchService.Business.ISearchDocumentConverter<ArticleBaseModel>>().ConvertToDocument(file);
+            fileDocument.AdditionProperties["NodeTypeObj"] = "File";
+            await new ElasticClient(new ConnectionSettings(new Uri(host.Elasticsearch.Url))).IndexAsync(fileDocument, i => i.Index("news").Id(fileDocument.Id));
             var repository = host.Get<IArticleRepository>();
             var cases = new (ArticleQueryModel Query, string[] Titles)[]
             {
@@ -89,6 +93,8 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
                 (new ArticleQueryModel { Filter = $"{{\"Authors.userId\":\"{author}\"}}" }, new[] { autumn.Title }),
                 (new ArticleQueryModel { Filter = "{\"AllCategoriesCode\":\"[\\\"sport\\\",\\\"news\\\"]\"}" }, new[] { autumn.Title }),
                 (new ArticleQueryModel { Filter = "{\"IsGetPublishStartDate\":\"false\"}" }, new[] { autumn.Title }),
+                (new ArticleQueryModel { Filter = "{\"IsGetPublishStartDate\":\"true\"}" }, new[] { autumn.Title, election.Title, hidden.Title }),
+                (new ArticleQueryModel { IncludeFile = true }, new[] { autumn.Title, election.Title, hidden.Title, file.Title }),
                 (new ArticleQueryModel { Filter = "{\"WorkflowStatus\":\"approved\"}" }, new[] { election.Title }),
                 (new ArticleQueryModel { Filter = "{\"Source\":\"\"}" }, new[] { autumn.Title, hidden.Title }),
                 (new ArticleQueryModel { IsPublish = false }, new[] { hidden.Title }),
@@ -173,6 +179,8 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
                 (new CategoryQueryModel { ParentId = Guid.Empty }, new[] { "hidden", "news" }),
                 (new CategoryQueryModel { Status = StatusEnum.Inactive }, new[] { "world" }),
                 (new CategoryQueryModel { IsPublish = true }, new[] { "news", "world" }),
+                (new CategoryQueryModel { IsPublish = false }, new[] { "hidden" }),
+                (new CategoryQueryModel { Codes = new List<string> { "news", "hidden" } }, new[] { "hidden", "news" }),
                 (new CategoryQueryModel { MetaDataQueries = metadata }, new[] { "world" }),
                 (new CategoryQueryModel { MetaDataQueries = rank }, new[] { "world" })
             };
@@ -198,7 +206,9 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
             user.ACLObject = new ACLObject { ACLItems = new List<ACLItem> { new ACLItem { ObjectId = "u1", ObjectCode = "lan", ObjectType = ObjectType.User } } };
             var owned = host.Article("Owned");
             owned.CreatedByUserId = Guid.NewGuid();
-            await host.IndexAsync(editor, user, owned);
+            var open = host.Article("Open to all");
+            open.ACLObject = new ACLObject { ACLItems = new List<ACLItem>() };
+            await host.IndexAsync(editor, user, owned, open);
             var client = new ElasticClient(new ConnectionSettings(new Uri(host.Elasticsearch.Url)));
 
             async Task<string[]> Search(QueryContainer query) =>
@@ -206,6 +216,8 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
 
             Assert.Equal(new[] { "For editors" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(null, new[] { "editor" }, false)));
             Assert.Equal(new[] { "For editors", "For one user" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "lan" }, new[] { "r1" }, false)));
+            Assert.Empty(await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "editor", "r1" }, new[] { "lan", "u1" }, false)));
+            Assert.Equal(new[] { "Open to all" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "nobody" }, null, true)));
             Assert.Equal(new[] { "For editors", "Owned" }, await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRoleOwnerSearchQuery(new[] { "reviewer" }, new[] { owned.CreatedByUserId.ToString() }) }));
             Assert.Equal(new[] { "For editors" }, await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRelatedRolesSearchQuery(new[] { "review" }) }));
             Assert.Empty(await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRelatedRolesSearchQuery(new[] { "admin" }) }));

@@ -22,7 +22,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
             _urlMngService = urlMngService;
         }
 
-        protected override async void BuildAdditionProperties(SearchDocument doc, ArticleBaseModel item)
+        protected override void BuildAdditionProperties(SearchDocument doc, ArticleBaseModel item)
         {
             base.BuildAdditionProperties(doc, item);
 
@@ -32,14 +32,14 @@ namespace GALREVAN.PortalMng.SearchBusiness
             // Build breadcrumb
             keyTmp = "CategoryBreadcrumb";
             var categoryBreadcrumbs = new List<PortalCategoryBreadcrumbModel>();
-            var articleCategoryRelations = await _articleCategoryRelationRepository.ListAllAsync(item.ApplicationId,
-                new ArticleObjectRelationQueryModel { ArticleIds = (new[] { item.Id }) });
+            var articleCategoryRelations = _articleCategoryRelationRepository.ListAllAsync(item.ApplicationId,
+                new ArticleObjectRelationQueryModel { ArticleIds = (new[] { item.Id }) }).GetAwaiter().GetResult();
             if (articleCategoryRelations != null && articleCategoryRelations.Any())
             {
                 var mainArticleCategoryRelation = articleCategoryRelations.FirstOrDefault(x => x.IsMainCategory == true);
                 if (mainArticleCategoryRelation != null)
                 {
-                    var categoryUrl = await _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, mainArticleCategoryRelation.ObjectId.ToString());
+                    var categoryUrl = _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, mainArticleCategoryRelation.ObjectId.ToString()).GetAwaiter().GetResult();
                     if (categoryUrl != null)
                     {
                         categoryBreadcrumbs.Add(new PortalCategoryBreadcrumbModel

@@ -15,7 +15,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
         {
             _urlMngService = urlMngService;
         }
-        protected override async void BuildAdditionProperties(SearchDocument doc, CategoryBaseModel item)
+        protected override void BuildAdditionProperties(SearchDocument doc, CategoryBaseModel item)
         {
             base.BuildAdditionProperties(doc, item);
 
@@ -30,7 +30,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
             {
                 for (var i = 0; i < paths.Length - 1; i++)
                 {
-                    var categoryUrl = await _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, paths[i]);
+                    var categoryUrl = _urlMngService.FindByRelatedObjectIdAndResponseOkResultAsync(item.ApplicationId, paths[i]).GetAwaiter().GetResult();
                     if (categoryUrl != null)
                     {
                         breadCrumbs.Add(new PortalCategoryBreadcrumbModel

@@ -135,7 +135,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
                 Field = Infer.Field<SearchDocument>(x => x.ApplicationId.Suffix("keyword")),
                 Value = applicationId.ToString()
             };
-            searchQuery = searchQuery && new BoolQuery()
+            searchQuery = query.IncludeFile ? searchQuery : searchQuery && new BoolQuery()
             {
                 MustNot = new List<QueryContainer>
                 {
@@ -451,6 +451,10 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
                                     MinimumShouldMatch = 1
                                 };
                             }
+                            else if (filter.Key == "IsGetPublishStartDate" && bool.TryParse(filter.Value, out _))
+                            {
+                                // true: no publish date filter
+                            }
                             else
                             {
                                 searchQuery &= new MatchQuery()
@@ -515,7 +519,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
                 searchQuery = searchQuery && new TermQuery()
                 {
                     Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("IsPublish")),
-                    Value = true
+                    Value = query.IsPublish.Value
                 };
             }
 
@@ -549,10 +553,10 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
 
             if (query.Codes != null && query.Codes.Any())
             {
-                searchQuery = searchQuery && new TermQuery()
+                searchQuery = searchQuery && new TermsQuery()
                 {
                     Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("Code").Suffix("keyword")),
-                    Value = string.Join("", query.Codes)
+                    Terms = query.Codes
                 };
             }
 

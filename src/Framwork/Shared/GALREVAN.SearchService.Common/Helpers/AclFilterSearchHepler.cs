@@ -20,7 +20,7 @@ namespace GALREVAN.SearchService.Common.Helper
 
             if (includeEmptyACL)
             {
-                var emptyAclFilter = new ExistsQuery()
+                var emptyAclFilter = !new ExistsQuery()
                 {
                     Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems)
                 };
@@ -84,7 +84,7 @@ namespace GALREVAN.SearchService.Common.Helper
 
             var termQuery = new TermQuery
             {
-                Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems.First().ObjectType.Suffix("keyword")),
+                Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems.First().ObjectType),
                 Value = objectType,
             };
 
@@ -94,12 +94,12 @@ namespace GALREVAN.SearchService.Common.Helper
                 {
                     Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems.First().ObjectId.Suffix("keyword")),
                     Terms = userOrRoles
-                },
+                } && termQuery,
                 new TermsQuery
                 {
                     Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems.First().ObjectCode.Suffix("keyword")),
                     Terms = userOrRoles
-                }
+                } && termQuery
             };
 
             return searchQueryList;
