@@ -3,13 +3,19 @@ using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.SearchService.Business;
 
-namespace GALREVAN.PortalMng.SearchBusiness
+namespace GALREVAN.NewsMng.SearchBusiness
 {
-    public class ArticleIndexer :
-        ContentBaseIndexer<ArticleBaseModel, ArticleQueryModel>, IContentBaseIndexer<ArticleBaseModel, ArticleQueryModel>, IArticleIndexer
+    public class ArticleIndexer : ContentBaseIndexer<ArticleBaseModel, ArticleQueryModel>, IContentBaseIndexer<ArticleBaseModel, ArticleQueryModel>, IArticleIndexer
     {
-        public ArticleIndexer(ISearchObjectService<ArticleBaseModel> searchService, IContentBaseRepository<ArticleBaseModel, ArticleQueryModel> contentRepository, ILogger<ArticleIndexer> logger) : base(searchService, contentRepository, logger)
+        public ArticleIndexer(
+            ISearchObjectService<ArticleBaseModel> searchService,
+            IContentBaseRepository<ArticleBaseModel, ArticleQueryModel> contentRepository,
+            ILogger<ArticleIndexer> logger) : base(searchService, contentRepository, logger)
+        { }
+
+        protected override void SetQueryModelTypes(ContentQueryModel queryModel)
         {
+            queryModel.Types = new System.Collections.Generic.List<string> { "news-article", "newspaper-article" };
         }
     }
 }

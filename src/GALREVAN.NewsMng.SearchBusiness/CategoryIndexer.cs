@@ -3,13 +3,27 @@ using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.SearchService.Business;
 
-namespace GALREVAN.PortalMng.SearchBusiness
+namespace GALREVAN.NewsMng.SearchBusiness
 {
-    public class CategoryIndexer :
-        ContentBaseIndexer<CategoryBaseModel, CategoryQueryModel>, IContentBaseIndexer<CategoryBaseModel, CategoryQueryModel>, ICategoryIndexer
+    public class CategoryIndexer : ContentBaseIndexer<CategoryBaseModel, CategoryQueryModel>, IContentBaseIndexer<CategoryBaseModel, CategoryQueryModel>, ICategoryIndexer
     {
-        public CategoryIndexer(ISearchObjectService<CategoryBaseModel> searchService, IContentBaseRepository<CategoryBaseModel, CategoryQueryModel> contentRepository, ILogger<CategoryIndexer> logger) : base(searchService, contentRepository, logger)
+        public CategoryIndexer(
+            ISearchObjectService<CategoryBaseModel> searchService,
+            IContentBaseRepository<CategoryBaseModel, CategoryQueryModel> contentRepository,
+            ILogger<CategoryIndexer> logger) : base(searchService, contentRepository, logger)
         {
+        }
+
+        protected override void SetQueryModelTypes(ContentQueryModel queryModel)
+        {
+            queryModel.Types = new System.Collections.Generic.List<string>
+            {
+                "news-category",
+                "highlight-category",
+                "events",
+                "newspaper-category",
+                "NewspaperPublicationsCategory"
+            };
         }
     }
 }

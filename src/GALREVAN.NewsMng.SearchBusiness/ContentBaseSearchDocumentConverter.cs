@@ -1,41 +1,273 @@
+using Nest;
+using GALREVAN.Framework.Common;
+using GALREVAN.Framework.Entities;
+using GALREVAN.Framework.Entities.Interfaces;
+using GALREVAN.Framework.Models;
 using GALREVAN.NewsMng.Business.Models;
+using GALREVAN.NewsMng.Entities;
+using GALREVAN.Portal.Common;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.Framework.Common;
-using GALREVAN.Portal.Common;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 
-namespace GALREVAN.PortalMng.SearchBusiness
+namespace GALREVAN.NewsMng.SearchBusiness
 {
-    public class ContentBaseSearchDocumentConverter<T> : SearchDocumentConverter<T>, ISearchDocumentConverter<T> where T : ContentBaseModel
+    public class ContentBaseSearchDocumentConverter<T> : DefaultSearchDocumentConverter<T>, ISearchDocumentConverter<T> where T : ContentBaseModel
     {
-        protected override void BuildAdditionProperties(SearchDocument doc, T item)
+        private readonly ISearchObjectGetterService<T> _searchObjectGetterService;
+        public ContentBaseSearchDocumentConverter(ISearchDocumentBuilder<T> searchDocumentBuilder, ISearchObjectGetterService<T> searchObjectGetterService)
+            : base(searchDocumentBuilder, searchObjectGetterService)
         {
-            base.BuildAdditionProperties(doc, item);
-            var props = doc.AdditionProperties;
-            var keyTmp = string.Empty;
-
-            keyTmp = "IsSearchable";
-            TryAddProps(props, keyTmp, item.IsPublish);
-            
-            keyTmp = "IsDeleted";
-            TryAddProps(props, keyTmp, item.IsDeleted);
+            _searchObjectGetterService = searchObjectGetterService;
         }
 
-        protected override string BuildSearchKeyword(SearchDocument document, T item)
+        protected override async Task BuildAdditionProperties(SearchDocumentResponseModel doc, T item)
         {
-            var returnResult = base.BuildSearchKeyword(document, item);
-            if (item is IArticleContentEntity content)
+            await base.BuildAdditionProperties(doc, item);
+            if (item.ParentId != null)
             {
-                if (!string.IsNullOrEmpty(content.ArticleContent))
-                {
-                    var strippedHtmlValue = Utils.StripHTML(content.ArticleContent);
+                doc.ParentIds = new List<string>() { item.ParentId.ToString() };
+            }
+            var fieldToSearch = string.Empty;
+            fieldToSearch = "IsSearchable";
+            TryAddProps(doc.AdditionProperties, fieldToSearch, item.IsPublish);
+            fieldToSearch = "IsDeleted";
+            TryAddProps(doc.AdditionProperties, fieldToSearch, item.IsDeleted);
+            TryAddProps(doc.AdditionProperties, nameof(item.ImageUrl), item.ImageUrl);
+            TryAddProps(doc.AdditionProperties, nameof(item.ParentId), item.ParentId);
+            TryAddProps(doc.AdditionProperties, nameof(item.CompletePath), item.CompletePath);
+            TryAddProps(doc.AdditionProperties, nameof(item.CompleteCode), item.CompleteCode);
+            TryAddProps(doc.AdditionProperties, nameof(item.CompleteName), item.CompleteName);
+            TryAddProps(doc.AdditionProperties, nameof(item.SeoTitle), item.SeoTitle);
+            TryAddProps(doc.AdditionProperties, nameof(item.SeoUri), item.SeoUri);
+            TryAddProps(doc.AdditionProperties, nameof(item.SeoDescription), item.SeoDescription);
+            TryAddProps(doc.AdditionProperties, nameof(item.SeoKeywords), item.SeoKeywords);
+            TryAddProps(doc.AdditionProperties, nameof(item.IsPublish), item.IsPublish);
+            TryAddProps(doc.AdditionProperties, nameof(item.PublishStartDate), item.PublishStartDate);
+            TryAddProps(doc.AdditionProperties, nameof(item.PublishOnDate), item.PublishOnDate);
+            TryAddProps(doc.AdditionProperties, nameof(item.PublishEndDate), item.PublishEndDate);
+            TryAddProps(doc.AdditionProperties, nameof(item.PageContentId), item.PageContentId);
+            TryAddProps(doc.AdditionProperties, nameof(item.PageContentCode), item.PageContentCode);
+            TryAddProps(doc.AdditionProperties, nameof(item.PageContentName), item.PageContentName);
+            TryAddProps(doc.AdditionProperties, nameof(item.PageContentUri), item.PageContentUri);
+            TryAddProps(doc.AdditionProperties, nameof(item.Order), item.Order);
+            TryAddProps(doc.AdditionProperties, nameof(item.Type), item.Type);
+            doc.OwnerId = item.CreatedByUserId.HasValue ? item.CreatedByUserId.ToString() : null;
+        }
 
-                    returnResult = AddKeyword(returnResult, strippedHtmlValue);
-                    returnResult = AddKeyword(returnResult, content.ContentTypeObj.ToString());
+        protected override async Task<string> BuildSearchKeyword(SearchDocumentResponseModel document, T item)
+        {
+            var keyword = await base.BuildSearchKeyword(document, item);
+            if (item is IArticleContentEntity content && !string.IsNullOrEmpty(content.ArticleContent))
+            {
+                var tmpContent = Utils.StripHTML(content.ArticleContent);
+
+                keyword = AddKeyword(keyword, tmpContent);
+                keyword = AddKeyword(keyword, content.ContentTypeObj.ToString());
+            }
+            return keyword.Trim();
+        }
+
+        public override async Task<T> ConvertToObject(SearchDocumentResponseModel document)
+        {
+            Type t = typeof(T);
+            T item = (T)Activator.CreateInstance(t);
+            if (item is IIdEntity)
+            {
+                try
+                {
+                    item.Id = Guid.Parse(document.Id);
+                }
+                catch
+                {
                 }
             }
 
-            return returnResult.Trim();
+            if (item is IApplicationEntity)
+            {
+                try
+                {
+                    ((BaseApplicationEntity)(object)item).ApplicationId = Guid.Parse(document.ApplicationId);
+                }
+                catch
+                {
+                }
+            }
+
+            if (item is IOwnerEntity)
+            {
+                try
+                {
+                    item.OwnerId = Guid.Parse(document.OwnerId);
+                }
+                catch
+                {
+                }
+            }
+
+            if (item is IImageEntity)
+            {
+                item.ImageUrl = document.ImageUrl;
+            }
+
+            if (item is IACLBaseEntity)
+            {
+                ((BaseACLEntity)(object)item).ACLObject = document.ACLObject;
+            }
+
+            if (item is ILabelObjectsEntity)
+            {
+                item.LabelsObjs = document.LabelsObjs;
+            }
+
+            if (item is IACLBaseEntity itemBase && itemBase?.ACLObject != null)
+            {
+                ((BaseACLEntity)(object)item).ACLObject = document.ACLObject;
+            }
+
+            if (item is IContentEntity contentProp && !string.IsNullOrEmpty(document.Content))
+            {
+                contentProp.Content = document.Content;
+            }
+
+            if (item is INameEntity nameProp && !string.IsNullOrEmpty(document.Title))
+            {
+                nameProp.Name = document.Title;
+            }
+
+            if (item is ITitleEntity && !string.IsNullOrWhiteSpace(document.Title))
+            {
+                ((ContentBaseModel)(object)item).Title = document.Title;
+            }
+
+            if (item is ICodeEntity codeProp)
+            {
+                codeProp.Code = document.Code;
+            }
+
+            if (item is IDescriptionEntity descriptionProp && !string.IsNullOrWhiteSpace(document.Description))
+            {
+                descriptionProp.Description = document.Description;
+            }
+
+            #region BaseApplicationEntity
+            if (document.AdditionProperties.TryGetValue(nameof(item.Title), out object title) && !string.IsNullOrEmpty(title.ToString()))
+            {
+                ((ContentBaseModel)(object)item).Title = title.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.ParentId), out object parentId) && Guid.TryParse(parentId.ToString(), out Guid mParentId))
+            {
+                ((ContentBaseModel)(object)item).ParentId = mParentId;
+            }
+            if (document.AdditionProperties.TryGetValue(nameof(item.Type), out object type) && !string.IsNullOrEmpty(type.ToString()))
+            {
+                ((ContentBaseModel)(object)item).Type = type.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.CompletePath), out object completePath) && !string.IsNullOrEmpty(completePath.ToString()))
+            {
+                ((ContentBaseModel)(object)item).CompletePath = completePath.ToString();
+            }
+            if (document.AdditionProperties.TryGetValue(nameof(item.CompleteCode), out object completeCode) && !string.IsNullOrEmpty(completeCode.ToString()))
+            {
+                ((ContentBaseModel)(object)item).CompleteCode = completeCode.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.CompleteName), out object completeName) && !string.IsNullOrEmpty(completeName.ToString()))
+            {
+                ((ContentBaseModel)(object)item).CompleteName = completeName.ToString();
+            }
+
+
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.SeoUri), out object seoUri) && !string.IsNullOrEmpty(seoUri.ToString()))
+            {
+                ((ContentBaseModel)(object)item).SeoUri = seoUri.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.SeoTitle), out object seoTitle) && !string.IsNullOrEmpty(seoTitle.ToString()))
+            {
+                ((ContentBaseModel)(object)item).SeoTitle = seoTitle.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.SeoDescription), out object seoDescription) && !string.IsNullOrEmpty(seoDescription.ToString()))
+            {
+                ((ContentBaseModel)(object)item).SeoDescription = seoDescription.ToString();
+            }
+            if (document.AdditionProperties.TryGetValue(nameof(item.SeoKeywords), out object seoKeywords) && !string.IsNullOrEmpty(seoKeywords.ToString()))
+            {
+                ((ContentBaseModel)(object)item).SeoKeywords = seoKeywords.ToString();
+            }
+            if (document.AdditionProperties.TryGetValue(nameof(item.IsPublish), out object isPublish) && bool.TryParse(isPublish.ToString(), out bool mIsPublish))
+            {
+                ((ContentBaseModel)(object)item).IsPublish = mIsPublish;
+            }
+
+
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PublishOnDate), out object publishOnDate) && DateTime.TryParse(publishOnDate.ToString(), out DateTime mPublishOnDate))
+            {
+                ((ContentBaseModel)(object)item).PublishOnDate = mPublishOnDate;
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PublishStartDate), out object publishStartDate) && DateTime.TryParse(publishStartDate.ToString(), out DateTime mPublishStartDate))
+            {
+                ((ContentBaseModel)(object)item).PublishStartDate = mPublishStartDate;
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PublishEndDate), out object publishEndDate) && DateTime.TryParse(publishEndDate.ToString(), out DateTime mPublishEndDate))
+            {
+                ((ContentBaseModel)(object)item).PublishEndDate = mPublishEndDate;
+            }
+
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PageContentId), out object pageContentId) && Guid.TryParse(pageContentId.ToString(), out Guid mPageContentId))
+            {
+                ((ContentBaseModel)(object)item).PageContentId = mPageContentId;
+            }
+            if (document.AdditionProperties.TryGetValue(nameof(item.PageContentCode), out object pageContentCode) && !string.IsNullOrEmpty(pageContentCode.ToString()))
+            {
+                ((ContentBaseModel)(object)item).PageContentCode = pageContentCode.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PageContentName), out object pageContentName) && !string.IsNullOrEmpty(pageContentName.ToString()))
+            {
+                ((ContentBaseModel)(object)item).PageContentName = pageContentName.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.PageContentUri), out object pageContentUri) && !string.IsNullOrEmpty(pageContentUri.ToString()))
+            {
+                ((ContentBaseModel)(object)item).PageContentUri = pageContentUri.ToString();
+            }
+
+            if (document.AdditionProperties.TryGetValue(nameof(item.Order), out object order) && int.TryParse(order.ToString(), out int mOrder))
+            {
+                ((ContentBaseModel)(object)item).Order = mOrder;
+            }
+
+            if (document.AdditionProperties.TryGetValue("CreatedByUserId", out object createdByUserId) && Guid.TryParse(createdByUserId.ToString(), out Guid mCreatedByUserId))
+            {
+                ((BaseEntity)(object)item).CreatedByUserId = mCreatedByUserId;
+            }
+            if (document.AdditionProperties.TryGetValue("CreatedOnDate", out object createdOnDate) && DateTime.TryParse(createdOnDate.ToString(), out DateTime mCreatedOnDate))
+            {
+                ((BaseEntity)(object)item).CreatedOnDate = mCreatedOnDate;
+            }
+
+            if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out object lastModifiedOnDate) && DateTime.TryParse(lastModifiedOnDate.ToString(), out DateTime mLastModifiedOnDate))
+            {
+                ((BaseEntity)(object)item).LastModifiedOnDate = mLastModifiedOnDate;
+            }
+
+            if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out object lastModifiedByUserId) && Guid.TryParse(lastModifiedByUserId.ToString(), out Guid mLastModifiedByUserId))
+            {
+                ((BaseEntity)(object)item).LastModifiedByUserId = mLastModifiedByUserId;
+            }
+            #endregion
+            return item;
         }
     }
 }

@@ -1,11 +1,12 @@
+using GALREVAN.Framework.Business;
 using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 
-namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
 {
-    public class IndexArticleAfterDeletedInterceptor : IndexContentBaseAfterDeletedInterceptor<ArticleBaseModel, ArticleQueryModel>, IArticleAfterDeletedInterceptor
+    public class IndexArticleAfterDeletedInterceptor: IndexContentBaseAfterDeletedInterceptor<ArticleBaseModel,ArticleQueryModel>, IArticleAfterDeletedInterceptor
     {
-        public IndexArticleAfterDeletedInterceptor(IContentBaseIndexer<ArticleBaseModel, ArticleQueryModel> contentIndexer) : base(contentIndexer)
+        public IndexArticleAfterDeletedInterceptor(IContentBaseIndexer<ArticleBaseModel,ArticleQueryModel> contentIndexer) : base(contentIndexer)
         {
         }
     }

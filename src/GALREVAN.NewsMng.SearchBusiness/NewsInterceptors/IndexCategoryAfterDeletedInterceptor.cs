@@ -1,7 +1,7 @@
 using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 
-namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
 {
     public class IndexCategoryAfterDeletedInterceptor : IndexContentBaseAfterDeletedInterceptor<CategoryBaseModel, CategoryQueryModel>, ICategoryAfterDeletedInterceptor
     {

@@ -1,14 +1,16 @@
-using GALREVAN.Framework.Business;
+using System.Threading.Tasks;
+using GALREVAN.Framework.Business.Interceptors;
+using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using System;
-using System.Threading.Tasks;
+using Hangfire;
+using GALREVAN.Framework.Business;
 
-namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
 {
     public class IndexContentBaseAfterDeletedInterceptor<T, Q> where T : ContentBaseModel where Q : ContentQueryModel
     {
         private readonly IContentBaseIndexer<T, Q> _contentIndexer;
-
         public virtual int Order { get; set; } = 997;
 
         public IndexContentBaseAfterDeletedInterceptor(IContentBaseIndexer<T, Q> contentIndexer)
@@ -16,9 +18,12 @@ namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
             _contentIndexer = contentIndexer;
         }
 
-        public virtual async Task Intercept(Guid applicationId, T contentModel, RequestUser actor)
+        public virtual async Task Intercept(Guid applicationId,  T contentModel, RequestUser actor)
         {
-            await _contentIndexer.DeleteIndexed(applicationId, contentModel.Id);
+            await _contentIndexer.DeleteIndexed(applicationId,contentModel.Id);
+
+
         }
+
     }
 }

@@ -1,14 +1,16 @@
+using System.Threading.Tasks;
+using Hangfire;
 using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Business.Interceptors;
+using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using System;
-using System.Threading.Tasks;
 
-namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
+namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
 {
     public class IndexContentBaseAfterSavedInterceptor<T, Q> where T : ContentBaseModel where Q : ContentQueryModel
     {
         private readonly IContentBaseIndexer<T, Q> _contentIndexer;
-
         public virtual int Order { get; set; } = 997;
 
         public IndexContentBaseAfterSavedInterceptor(IContentBaseIndexer<T, Q> contentIndexer)
@@ -18,7 +20,8 @@ namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
 
         public virtual async Task Intercept(Guid applicationId, T oldContentModel, T contentModel, RequestUser actor)
         {
-            await _contentIndexer.Index(applicationId, contentModel);
+            BackgroundJob.Enqueue(() => _contentIndexer.Index(applicationId,contentModel)); //Background Task
         }
+
     }
 }

@@ -1,16 +1,14 @@
-using System.Threading.Tasks;
-using GALREVAN.Framework.Business.Interceptors;
-using GALREVAN.NewsMng.Business;
+using GALREVAN.Framework.Business;
 using GALREVAN.NewsMng.Business.Models;
 using System;
-using Hangfire;
-using GALREVAN.Framework.Business;
+using System.Threading.Tasks;
 
-namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
+namespace GALREVAN.PortalMng.SearchBusiness.NewsInterceptors
 {
     public class IndexContentBaseAfterDeletedInterceptor<T, Q> where T : ContentBaseModel where Q : ContentQueryModel
     {
         private readonly IContentBaseIndexer<T, Q> _contentIndexer;
+
         public virtual int Order { get; set; } = 997;
 
         public IndexContentBaseAfterDeletedInterceptor(IContentBaseIndexer<T, Q> contentIndexer)
@@ -18,12 +16,9 @@ namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
             _contentIndexer = contentIndexer;
         }
 
-        public virtual async Task Intercept(Guid applicationId,  T contentModel, RequestUser actor)
+        public virtual async Task Intercept(Guid applicationId, T contentModel, RequestUser actor)
         {
-            await _contentIndexer.DeleteIndexed(applicationId,contentModel.Id);
-
-
+            await _contentIndexer.DeleteIndexed(applicationId, contentModel.Id);
         }
-
     }
 }

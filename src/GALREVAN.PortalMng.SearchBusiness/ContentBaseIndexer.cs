@@ -1,30 +1,28 @@
+using System;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Hangfire;
 using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.SearchService.Business;
-using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 
-namespace GALREVAN.NewsMng.SearchBusiness
+namespace GALREVAN.PortalMng.SearchBusiness
 {
-    public abstract class ContentBaseIndexer<T, Q> where T : ContentBaseModel where Q : ContentQueryModel
+    public abstract class ContentBaseIndexer<T, Q>
+    where T : ContentBaseModel where Q : ContentQueryModel
     {
         protected readonly IContentBaseRepository<T, Q> ContentRepository;
         protected readonly ISearchObjectService<T> SearchService;
         protected readonly ILogger<ContentBaseIndexer<T, Q>> Logger;
 
-        public ContentBaseIndexer(
-            ISearchObjectService<T> searchService,
-            IContentBaseRepository<T, Q> contentRepository,
-            ILogger<ContentBaseIndexer<T, Q>> logger
-            )
+        protected ContentBaseIndexer(ISearchObjectService<T> searchService, IContentBaseRepository<T, Q> contentRepository,
+            ILogger<ContentBaseIndexer<T, Q>> logger)
         {
             this.SearchService = searchService;
-            this.ContentRepository = contentRepository;
-            this.Logger = logger;
+            ContentRepository = contentRepository;
+            Logger = logger;
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -32,16 +30,15 @@ namespace GALREVAN.NewsMng.SearchBusiness
         {
             try
             {
-                var result = await this.SearchService.IndexAsync(applicationId, content);
+                var result = await SearchService.IndexAsync(applicationId, content);
                 if (result == null)
-                {
                     throw new Exception($"Cannot index content {content.Title}");
-                }
             }
             catch (Exception e)
             {
                 Logger.LogError(e, "FailedToIndex" + typeof(T).ToString());
             }
+
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -60,44 +57,45 @@ namespace GALREVAN.NewsMng.SearchBusiness
         [DisableMultipleQueuedItemsFilter]
         public virtual async Task IndexByPagination(Guid applicationId, int currentPage, int pageSize, string sort)
         {
-            var queryModel = AutoMapperUtils.AutoMap<ContentQueryModel, Q>(new ContentQueryModel()
+            var baseQueryModel = new ContentQueryModel
             {
                 PageSize = pageSize,
                 CurrentPage = currentPage,
                 Sort = sort
-            });
-            SetQueryModelTypes(queryModel);
-            await IndexByQuery(applicationId, queryModel);
+            };
+            var queryModel = AutoMapperUtils.AutoMap<ContentQueryModel, Q>(baseQueryModel);
+
+            await this.IndexByQuery(applicationId, queryModel);
         }
+
 
         [DisableMultipleQueuedItemsFilter]
         public virtual async Task IndexByApplication(Guid applicationId)
         {
-            Logger.LogInformation("Indexing the " + typeof(T).ToString() + "...");
-
+            this.Logger.LogInformation("Indexing the " + typeof(T).ToString() + "...");
             try
             {
                 var pageSize = 100;
-                var queryModel = AutoMapperUtils.AutoMap<ContentQueryModel, Q>(new ContentQueryModel()
+                var baseQueryModel = new ContentQueryModel
                 {
                     PageSize = 100,
                     CurrentPage = 1
-                });
-                SetQueryModelTypes(queryModel);
-                var result = await ContentRepository.GetAllAsync(applicationId, queryModel);
+                };
+                var queryModel = AutoMapperUtils.AutoMap<ContentQueryModel, Q>(baseQueryModel);
 
-                var totalPages = result.TotalPages;
-                for (var currentPage = 1; currentPage <= totalPages; currentPage++)
+                var paginatedResult = await this.ContentRepository.GetAllAsync(applicationId, queryModel);
+                var totalPage = paginatedResult.TotalPages;
+
+                for (var currentPage = 1; currentPage <= totalPage; currentPage++)
                 {
-                    await IndexByPagination(applicationId, currentPage, pageSize, "");
+                    await this.IndexByPagination(applicationId, currentPage, pageSize, "");
                 }
             }
             catch (Exception e)
             {
                 Logger.LogError(e, "Failed to index the " + typeof(T).ToString() + ".");
             }
-
-            Logger.LogInformation("Finish indexing " + typeof(T).ToString() + ".");
+            this.Logger.LogInformation("Finish indexing " + typeof(T).ToString() + ".");
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -105,19 +103,21 @@ namespace GALREVAN.NewsMng.SearchBusiness
         {
             try
             {
-                var results = await ContentRepository.ListAllAsync(applicationId, queryModel);
-                await IndexList(applicationId, results);
+                var list = await this.ContentRepository.ListAllAsync(applicationId, queryModel);
+                await this.IndexList(applicationId, list);
             }
             catch (Exception e)
             {
-                Logger.LogError(e, $"Failed to index the {typeof(T).ToString()}. " +
-                    $"Current page: {queryModel.CurrentPage ?? 1}, " +
-                    $"page size {queryModel.PageSize}.");
+                Logger.LogError(e, "Failed to index the " + typeof(T).ToString() + ". Current page: " +
+                    "" + (queryModel.CurrentPage ?? 1) +
+                    ", " +
+                    "page size " + queryModel.PageSize + ".");
             }
-
-            Logger.LogInformation($"Finish indexing {typeof(T).ToString()}. " +
-                    $"Current page: {queryModel.CurrentPage ?? 1}," +
-                    $" page size {queryModel.PageSize}.");
+            this.Logger.LogInformation(
+                "Finish indexing " + typeof(T).ToString() + ". Current page: " +
+                    "" + (queryModel.CurrentPage ?? 1) +
+                    "," +
+                    " page size " + queryModel.PageSize + ".");
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -127,14 +127,13 @@ namespace GALREVAN.NewsMng.SearchBusiness
             {
                 var result = await SearchService.DeleteAsync(applicationId, id);
                 if (result == null)
-                {
                     throw new Exception($"Cannot delete index {id}");
-                }
             }
             catch (Exception e)
             {
                 Logger.LogError(e, "FailedToDeleteIndex" + typeof(T).ToString());
             }
+
         }
 
         [DisableMultipleQueuedItemsFilter]
@@ -144,16 +143,12 @@ namespace GALREVAN.NewsMng.SearchBusiness
             {
                 var result = await SearchService.DeleteAllAsync(applicationId.ToString());
                 if (result == null)
-                {
                     throw new Exception($"Cannot delete index by application {applicationId}");
-                }
             }
             catch (Exception e)
             {
                 Logger.LogError(e, "FailedToDeleteIndexByApplication" + typeof(T).ToString());
             }
         }
-
-        protected virtual void SetQueryModelTypes(ContentQueryModel queryModel) { }
     }
 }
