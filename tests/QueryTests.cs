@@ -214,13 +214,13 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
             async Task<string[]> Search(QueryContainer query) =>
                 (await client.SearchAsync<SearchDocumentResponseModel>(s => s.Index("news").Query(_ => query))).Documents.Select(x => x.Title).OrderBy(x => x).ToArray();
 
-            Assert.Equal(new[] { "For editors" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(null, new[] { "editor" }, false)));
-            Assert.Equal(new[] { "For editors", "For one user" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "lan" }, new[] { "r1" }, false)));
-            Assert.Empty(await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "editor", "r1" }, new[] { "lan", "u1" }, false)));
-            Assert.Equal(new[] { "Open to all" }, await Search(AclFilterSearchHepler.BuildUserRoleSearchQuery(new[] { "nobody" }, null, true)));
-            Assert.Equal(new[] { "For editors", "Owned" }, await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRoleOwnerSearchQuery(new[] { "reviewer" }, new[] { owned.CreatedByUserId.ToString() }) }));
-            Assert.Equal(new[] { "For editors" }, await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRelatedRolesSearchQuery(new[] { "review" }) }));
-            Assert.Empty(await Search(new BoolQuery { Should = AclFilterSearchHepler.BuildRelatedRolesSearchQuery(new[] { "admin" }) }));
+            Assert.Equal(new[] { "For editors" }, await Search(AclFilterSearchHelper.BuildUserRoleSearchQuery(null, new[] { "editor" }, false)));
+            Assert.Equal(new[] { "For editors", "For one user" }, await Search(AclFilterSearchHelper.BuildUserRoleSearchQuery(new[] { "lan" }, new[] { "r1" }, false)));
+            Assert.Empty(await Search(AclFilterSearchHelper.BuildUserRoleSearchQuery(new[] { "editor", "r1" }, new[] { "lan", "u1" }, false)));
+            Assert.Equal(new[] { "Open to all" }, await Search(AclFilterSearchHelper.BuildUserRoleSearchQuery(new[] { "nobody" }, null, true)));
+            Assert.Equal(new[] { "For editors", "Owned" }, await Search(new BoolQuery { Should = AclFilterSearchHelper.BuildRoleOwnerSearchQuery(new[] { "reviewer" }, new[] { owned.CreatedByUserId.ToString() }) }));
+            Assert.Equal(new[] { "For editors" }, await Search(new BoolQuery { Should = AclFilterSearchHelper.BuildRelatedRolesSearchQuery(new[] { "review" }) }));
+            Assert.Empty(await Search(new BoolQuery { Should = AclFilterSearchHelper.BuildRelatedRolesSearchQuery(new[] { "admin" }) }));
         }
     }
 }

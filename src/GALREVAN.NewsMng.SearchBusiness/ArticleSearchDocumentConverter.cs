@@ -187,294 +187,294 @@ public class ArticleSearchDocumentConverter :
 
     public override async Task<ArticleBaseModel> ConvertToObject(SearchDocumentResponseModel document)
     {
-        var x = await base.ConvertToObject(document);
+        var article = await base.ConvertToObject(document);
 
         if (!string.IsNullOrEmpty(document.Content))
         {
-            x.ArticleContent = document.Content;
+            article.ArticleContent = document.Content;
         }
 
         if (document.AdditionProperties.TryGetValue("StorylineType", out var storylineTypeObj) && Guid.TryParse(storylineTypeObj.ToString(), out var storylineTypeGuid))
         {
-            x.StorylineType = storylineTypeGuid;
+            article.StorylineType = storylineTypeGuid;
         }
         if (document.AdditionProperties.TryGetValue("StorylineTypeName", out var storylineTypeNameObj) && !string.IsNullOrEmpty(storylineTypeNameObj.ToString()))
         {
-            x.StorylineTypeName = storylineTypeNameObj.ToString();
+            article.StorylineTypeName = storylineTypeNameObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("SubTitle", out var subTitleObj) && !string.IsNullOrEmpty(subTitleObj.ToString()))
         {
-            x.SubTitle = subTitleObj.ToString();
+            article.SubTitle = subTitleObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("Lead", out var leadObj) && !string.IsNullOrEmpty(leadObj.ToString()))
         {
-            x.Lead = leadObj.ToString();
+            article.Lead = leadObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("ContentTypeObj", out var contentTypeObj) && !string.IsNullOrEmpty(contentTypeObj.ToString()))
         {
-            x.ContentTypeObj = (ArticleContentType)Enum.Parse(typeof(ArticleContentType), contentTypeObj.ToString());
+            article.ContentTypeObj = (ArticleContentType)Enum.Parse(typeof(ArticleContentType), contentTypeObj.ToString());
         }
 
         if (document.AdditionProperties.TryGetValue("HasImage", out var hasImageObj) &&
             int.TryParse(hasImageObj.ToString(), out var hasImage))
         {
-            x.HasImage = hasImage;
+            article.HasImage = hasImage;
         }
 
         if (document.AdditionProperties.TryGetValue("HasVideo", out var hasVideoObj) &&
             int.TryParse(hasVideoObj.ToString(), out int hasVideo))
         {
-            x.HasVideo = hasVideo;
+            article.HasVideo = hasVideo;
         }
 
         if (document.AdditionProperties.TryGetValue("HasTimer", out var hasTimerObj) &&
             int.TryParse(hasTimerObj.ToString(), out int hasTimer))
         {
-            x.HasTimer = hasTimer;
+            article.HasTimer = hasTimer;
         }
 
         if (document.AdditionProperties.TryGetValue("HasAttachment", out var hasAttachmentObj) &&
             int.TryParse(hasAttachmentObj.ToString(), out int hasAttachment))
         {
-            x.HasAttachment = hasAttachment;
+            article.HasAttachment = hasAttachment;
         }
 
         if (document.AdditionProperties.TryGetValue("HasAudio", out var hasAudioObj) &&
             int.TryParse(hasAudioObj.ToString(), out int hasAudio))
         {
-            x.HasAudio = hasAudio;
+            article.HasAudio = hasAudio;
         }
 
         if (document.AdditionProperties.TryGetValue("Audio", out var audioObj) && !string.IsNullOrEmpty(audioObj.ToString()))
         {
-            x.Audio = audioObj.ToString();
+            article.Audio = audioObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("NumberOfLike", out var numberOfLikeObj) &&
             int.TryParse(numberOfLikeObj.ToString(), out int numberOfLike))
         {
-            x.NumberOfLike = numberOfLike;
+            article.NumberOfLike = numberOfLike;
         }
 
         if (document.AdditionProperties.TryGetValue("NumberOfComment", out var numberOfCommentObj) &&
             int.TryParse(numberOfCommentObj.ToString(), out int numberOfComment))
         {
-            x.NumberOfComment = numberOfComment;
+            article.NumberOfComment = numberOfComment;
         }
 
         if (document.AdditionProperties.TryGetValue("NumberOfVisited", out var numberOfVisitedObj) &&
             int.TryParse(numberOfVisitedObj.ToString(), out int numberOfVisited))
         {
-            x.NumberOfVisited = numberOfVisited;
+            article.NumberOfVisited = numberOfVisited;
         }
 
         if (document.AdditionProperties.TryGetValue("NumberOfDownload", out var numberOfDownloadObj) &&
             int.TryParse(numberOfDownloadObj.ToString(), out int numberOfDownload))
         {
-            x.NumberOfDownload = numberOfDownload;
+            article.NumberOfDownload = numberOfDownload;
         }
 
         if (document.AdditionProperties.TryGetValue("CommentAllowed", out var commentAllowedObj) &&
             int.TryParse(commentAllowedObj.ToString(), out int commentAllowed))
         {
-            x.CommentAllowed = commentAllowed;
+            article.CommentAllowed = commentAllowed;
         }
 
         if (document.AdditionProperties.TryGetValue("ReviewAllowed", out var reviewAllowedObj) &&
             int.TryParse(reviewAllowedObj.ToString(), out int reviewAllowed))
         {
-            x.ReviewAllowed = reviewAllowed;
+            article.ReviewAllowed = reviewAllowed;
         }
 
         if (document.AdditionProperties.TryGetValue("Source", out var sourceObj) && !string.IsNullOrEmpty(sourceObj.ToString()))
         {
-            x.Source = sourceObj.ToString();
+            article.Source = sourceObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("SourceUrl", out var sourceUrlObj) && !string.IsNullOrEmpty(sourceUrlObj.ToString()))
         {
-            x.SourceUrl = sourceUrlObj.ToString();
+            article.SourceUrl = sourceUrlObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("Language", out var languageObj) && !string.IsNullOrEmpty(languageObj.ToString()))
         {
-            x.Language = languageObj?.ToString() ?? string.Empty;
+            article.Language = languageObj?.ToString() ?? string.Empty;
         }
 
         if (document.AdditionProperties.TryGetValue("PageViews", out var pageViewsObj) &&
             int.TryParse(pageViewsObj.ToString(), out int pageViews))
         {
-            x.PageViews = pageViews;
+            article.PageViews = pageViews;
         }
 
         if (document.AdditionProperties.TryGetValue("WordCount", out var wordCountObj) &&
             int.TryParse(wordCountObj.ToString(), out int wordCount))
         {
-            x.WordCount = wordCount;
+            article.WordCount = wordCount;
         }
 
         if (document.AdditionProperties.TryGetValue("ImageCount", out var imageCountObj) &&
             int.TryParse(imageCountObj.ToString(), out int imageCount))
         {
-            x.ImageCount = imageCount;
+            article.ImageCount = imageCount;
         }
 
         if (document.AdditionProperties.TryGetValue("VideoCount", out var videoCountObj) &&
             int.TryParse(videoCountObj.ToString(), out int videoCount))
         {
-            x.VideoCount = videoCount;
+            article.VideoCount = videoCount;
         }
 
         if (document.AdditionProperties.TryGetValue("AlbumCount", out var albumCountObj) &&
             int.TryParse(albumCountObj.ToString(), out int albumCount))
         {
-            x.AlbumCount = albumCount;
+            article.AlbumCount = albumCount;
         }
 
         if (document.AdditionProperties.TryGetValue("NumberOfMobileVisited", out var numberOfMobileVisitedObj) &&
             int.TryParse(numberOfMobileVisitedObj.ToString(), out int numberOfMobileVisited))
         {
-            x.NumberOfMobileVisited = numberOfMobileVisited;
+            article.NumberOfMobileVisited = numberOfMobileVisited;
         }
 
         if (document.AdditionProperties.TryGetValue("MainCategoryId", out var mainCategoryIdObj) && Guid.TryParse(mainCategoryIdObj.ToString(), out var mainCategoryId))
         {
-            x.MainCategoryId = mainCategoryId;
+            article.MainCategoryId = mainCategoryId;
         }
         if (document.AdditionProperties.TryGetValue("MainCategoryAlias", out var mainCategoryAliasObj) && !string.IsNullOrEmpty(mainCategoryAliasObj.ToString()))
         {
-            x.MainCategoryAlias = mainCategoryAliasObj.ToString();
+            article.MainCategoryAlias = mainCategoryAliasObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("MainCategoryName", out var mainCategoryNameObj) && !string.IsNullOrEmpty(mainCategoryNameObj.ToString()))
         {
-            x.MainCategoryName = mainCategoryNameObj.ToString();
+            article.MainCategoryName = mainCategoryNameObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("WorkflowState", out var workflowStateObj) && !string.IsNullOrEmpty(workflowStateObj.ToString()))
         {
-            x.WorkflowState = workflowStateObj.ToString();
+            article.WorkflowState = workflowStateObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("WorkflowStatus", out var workflowStatusObj) && !string.IsNullOrEmpty(workflowStatusObj.ToString()))
         {
-            x.WorkflowStatus = workflowStatusObj.ToString();
+            article.WorkflowStatus = workflowStatusObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("WorkflowCode", out var workflowCodeObj) && !string.IsNullOrEmpty(workflowCodeObj.ToString()))
         {
-            x.WorkflowCode = workflowCodeObj.ToString();
+            article.WorkflowCode = workflowCodeObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("WorkflowStateCode", out var workflowStateCodeObj) && !string.IsNullOrEmpty(workflowStateCodeObj.ToString()))
         {
-            x.WorkflowStateCode = workflowStateCodeObj.ToString();
+            article.WorkflowStateCode = workflowStateCodeObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("WorkflowStateColor", out var workflowStateColorObj) && !string.IsNullOrEmpty(workflowStateColorObj.ToString()))
         {
-            x.WorkflowStateColor = workflowStateColorObj.ToString();
+            article.WorkflowStateColor = workflowStateColorObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("CreatedByUserName", out var createdByUserNameObj) && !string.IsNullOrEmpty(createdByUserNameObj.ToString()))
         {
-            x.CreatedByUserName = createdByUserNameObj.ToString();
+            article.CreatedByUserName = createdByUserNameObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("LastModifiedName", out var lastModifiedNameObj) && !string.IsNullOrEmpty(lastModifiedNameObj.ToString()))
         {
-            x.LastModifiedName = lastModifiedNameObj.ToString();
+            article.LastModifiedName = lastModifiedNameObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("PublisherId", out var publisherIdObj) && !string.IsNullOrEmpty(publisherIdObj.ToString()))
         {
-            x.PublisherId = publisherIdObj.ToString();
+            article.PublisherId = publisherIdObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("PublisherName", out var publisherNameObj) && !string.IsNullOrEmpty(publisherNameObj.ToString()))
         {
-            x.PublisherName = publisherNameObj.ToString();
+            article.PublisherName = publisherNameObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("TitleWithoutVietnameseCharacter", out var titleWithoutVietnameseCharacterObj) && !string.IsNullOrEmpty(titleWithoutVietnameseCharacterObj.ToString()))
         {
-            x.TitleWithoutVietnameseCharacter = titleWithoutVietnameseCharacterObj.ToString();
+            article.TitleWithoutVietnameseCharacter = titleWithoutVietnameseCharacterObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("ImageTitleWithoutVietnameseCharacter", out var imageTitleWithoutVietnameseCharacterObj) && !string.IsNullOrEmpty(imageTitleWithoutVietnameseCharacterObj.ToString()))
         {
-            x.ImageTitleWithoutVietnameseCharacter = imageTitleWithoutVietnameseCharacterObj.ToString();
+            article.ImageTitleWithoutVietnameseCharacter = imageTitleWithoutVietnameseCharacterObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("ImageTitle", out var imageTitleObj) && !string.IsNullOrEmpty(imageTitleObj.ToString()))
         {
-            x.ImageTitle = imageTitleObj.ToString();
+            article.ImageTitle = imageTitleObj.ToString();
         }
         if (document.AdditionProperties.TryGetValue("ImageTitleDescription", out var imageTitleDescriptionObj) && !string.IsNullOrEmpty(imageTitleDescriptionObj.ToString()))
         {
-            x.ImageTitleDescription = imageTitleDescriptionObj.ToString();
+            article.ImageTitleDescription = imageTitleDescriptionObj.ToString();
         }
 
         if (document.AdditionProperties.TryGetValue("IsLiveShow", out var isLiveShowObj) && int.TryParse(isLiveShowObj.ToString(), out var isLiveShow))
         {
-            x.IsLiveShow = isLiveShow;
+            article.IsLiveShow = isLiveShow;
         }
 
         if (document.AdditionProperties.TryGetValue("IsLocking", out var isLockingObj) && bool.TryParse(isLockingObj.ToString(), out var isLocking))
         {
-            x.IsLocking = isLocking;
+            article.IsLocking = isLocking;
         }
 
         if (document.AdditionProperties.TryGetValue("LockStatus", out var lockStatusObj) && int.TryParse(lockStatusObj.ToString(), out var lockStatus))
         {
-            x.LockStatus = lockStatus;
+            article.LockStatus = lockStatus;
         }
 
         if (document.AdditionProperties.TryGetValue("LastLockedByUserID", out var lastLockedByUserIDObj) && Guid.TryParse(lastLockedByUserIDObj.ToString(), out var lastLockedByUserID))
         {
-            x.LastLockedByUserID = lastLockedByUserID;
+            article.LastLockedByUserID = lastLockedByUserID;
         }
 
         if (document.AdditionProperties.TryGetValue("LastLockedOnDate", out var lastLockedOnDateObj) && DateTime.TryParse(lastLockedOnDateObj.ToString(), out var lastLockedOnDate))
         {
-            x.LastLockedOnDate = lastLockedOnDate;
+            article.LastLockedOnDate = lastLockedOnDate;
         }
 
         if (document.AdditionProperties.TryGetValue("LayoutRenderType", out var layoutRenderTypeObj) && int.TryParse(layoutRenderTypeObj.ToString(), out int layoutRenderType))
         {
-            x.LayoutRenderType = layoutRenderType;
+            article.LayoutRenderType = layoutRenderType;
         }
 
         if (document.AdditionProperties.TryGetValue("ConstraintCount", out var constraintCountObj) && int.TryParse(constraintCountObj.ToString(), out int constraintCount))
         {
-            x.ConstraintCount = constraintCount;
+            article.ConstraintCount = constraintCount;
         }
 
         if (document.AdditionProperties.TryGetValue("IsShowImageTopInPortalView", out var isShowImageTopInPortalViewObj) && bool.TryParse(isShowImageTopInPortalViewObj.ToString(), out bool isShowImageTopInPortalView))
         {
-            x.IsShowImageTopInPortalView = isShowImageTopInPortalView;
+            article.IsShowImageTopInPortalView = isShowImageTopInPortalView;
         }
 
         if (document.AdditionProperties.TryGetValue("Status", out var statusObj) && !string.IsNullOrEmpty(statusObj.ToString()))
         {
-            x.Status = (GALREVAN.Framework.Entities.Enums.StatusEnum)Enum.Parse(typeof(GALREVAN.Framework.Entities.Enums.StatusEnum), statusObj.ToString());
+            article.Status = (GALREVAN.Framework.Entities.Enums.StatusEnum)Enum.Parse(typeof(GALREVAN.Framework.Entities.Enums.StatusEnum), statusObj.ToString());
         }
         
         if (document.AdditionProperties.TryGetValue("OwnerId", out var ownerIdObj) && Guid.TryParse(ownerIdObj.ToString(), out var ownerId))
         {
-            x.OwnerId = ownerId;
+            article.OwnerId = ownerId;
         }
 
         var relatedCategories = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedCategories");
-        if (relatedCategories.Any()) x.SetRelatedCategories(relatedCategories);
+        if (relatedCategories.Any()) article.SetRelatedCategories(relatedCategories);
 
         var relatedLinks = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedLinks");
-        if (relatedLinks.Any()) x.SetRelatedLinks(relatedLinks);
+        if (relatedLinks.Any()) article.SetRelatedLinks(relatedLinks);
 
         var relatedVideoLinks = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedVideoLinks");
-        if (relatedVideoLinks.Any()) x.SetVideoLinks(relatedVideoLinks);
+        if (relatedVideoLinks.Any()) article.SetVideoLinks(relatedVideoLinks);
 
         var relatedMediaFiles = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedMediaFiles");
-        if (relatedMediaFiles.Any()) x.SetRelatedMediaFiles(relatedMediaFiles);
+        if (relatedMediaFiles.Any()) article.SetRelatedMediaFiles(relatedMediaFiles);
 
         var relatedArticles = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedArticles");
-        if (relatedArticles.Any()) x.SetRelatedArticles(relatedArticles);
+        if (relatedArticles.Any()) article.SetRelatedArticles(relatedArticles);
 
         var relatedEvents = ContentDocumentConverterHelper.GetArticleObjectRelations(document.AdditionProperties, "RelatedEvents");
-        if (relatedEvents.Any()) x.SetRelatedEvents(relatedEvents);
+        if (relatedEvents.Any()) article.SetRelatedEvents(relatedEvents);
 
         if (document.AdditionProperties.TryGetValue("Authors", out var authorsObj) && authorsObj != null)
         {
@@ -498,9 +498,9 @@ public class ArticleSearchDocumentConverter :
                 }
             }
 
-            x.Authors = authors;
+            article.Authors = authors;
         }
 
-        return x;
+        return article;
     }
 }

@@ -9,21 +9,21 @@ namespace GALREVAN.NewsMng.SearchBusiness
 {
     public class CategoryGetterService : ISearchObjectGetterService<CategoryBaseModel>
     {
-        private readonly IContentBaseRepository<CategoryBaseModel, CategoryQueryModel> _contentBaseRepositor;
+        private readonly IContentBaseRepository<CategoryBaseModel, CategoryQueryModel> _contentBaseRepository;
 
         public CategoryGetterService(
             IContentBaseRepository<CategoryBaseModel, CategoryQueryModel> contentBaseRepository,
             ICategoryModelFactory categoryModelFactory,
             INodeService nodeService)
         {
-            _contentBaseRepositor = contentBaseRepository;
+            _contentBaseRepository = contentBaseRepository;
         }
 
         async Task<CategoryBaseModel> ISearchObjectGetterService<CategoryBaseModel>.FindSearchObjectAsync(string applicationId, string id)
         {
             if (Guid.TryParse(applicationId, out Guid parsedApplicationId) && Guid.TryParse(id, out Guid parsedId))
             {
-                return await _contentBaseRepositor.FindAsync(Guid.Parse(applicationId), Guid.Parse(id));
+                return await _contentBaseRepository.FindAsync(parsedApplicationId, parsedId);
             }
 
             return null;

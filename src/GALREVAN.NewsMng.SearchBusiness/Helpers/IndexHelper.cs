@@ -495,7 +495,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
 
             if (query.Roles != null || query.Users != null)
             {
-                searchQuery &= AclFilterSearchHepler.BuildUserRoleSearchQuery(query.Users, query.Roles, false);
+                searchQuery &= AclFilterSearchHelper.BuildUserRoleSearchQuery(query.Users, query.Roles, false);
             }
 
             return searchQuery;

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace GALREVAN.SearchService.Common.Helper
 {
-    public class AclFilterSearchHepler
+    public class AclFilterSearchHelper
     {
         public static QueryContainer BuildUserRoleSearchQuery(IEnumerable<string> queryUsers, IEnumerable<string> queryRoles, bool includeEmptyACL)
         {
