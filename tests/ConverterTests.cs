@@ -1,4 +1,5 @@
 using System.Text;
+using Elasticsearch.Net;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Models;
 using GALREVAN.NewsMng.Business.Models;
@@ -18,7 +19,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
         private static SearchDocumentResponseModel Stored(SearchDocumentResponseModel document)
         {
             var serializer = new ElasticClient().SourceSerializer;
-            var json = GALREVAN.Framework.ElasticSearch.ElasticUtils.SerializeToString(serializer, document);
+            var json = serializer.SerializeToString(document);
             return serializer.Deserialize<SearchDocumentResponseModel>(new MemoryStream(Encoding.UTF8.GetBytes(json)));
         }
 

@@ -156,10 +156,7 @@ public class ArticleSearchDocumentConverter :
 
         TryAddProps(props, "RelatedRoleCode", item?.RelatedRoleCode ?? string.Empty);
 
-        var keyTmp = string.Empty;
-
         // Build breadcrumb
-        keyTmp = "CategoryBreadcrumb";
         var categoryBreadcrumbs = new List<PortalCategoryBreadcrumbModel>();
         var articleCategoryRelations = await _articleCategoryRelationRepository.ListAllAsync(item.ApplicationId,
             new ArticleObjectRelationQueryModel { ArticleIds = (new[] { item.Id }) });
@@ -182,7 +179,7 @@ public class ArticleSearchDocumentConverter :
             }
         }
 
-        TryAddProps(props, keyTmp, categoryBreadcrumbs);
+        TryAddProps(props, "CategoryBreadcrumb", categoryBreadcrumbs);
     }
 
     public override async Task<ArticleBaseModel> ConvertToObject(SearchDocumentResponseModel document)

@@ -109,8 +109,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
 
                 if (mDocTypeSysParam != null)
                 {
-                    var mDocTypeSysParamValue = mDocTypeSysParam?.FieldValues ?? string.Empty;
-                    metadata.Add("TypeSysParam", mDocTypeSysParamValue.ToString());
+                    metadata.Add("TypeSysParam", mDocTypeSysParam.FieldValues ?? string.Empty);
                 }
 
 

@@ -80,7 +80,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
                 var pageSize = 100;
                 var queryModel = AutoMapperUtils.AutoMap<ContentQueryModel, Q>(new ContentQueryModel()
                 {
-                    PageSize = 100,
+                    PageSize = pageSize,
                     CurrentPage = 1
                 });
                 SetQueryModelTypes(queryModel);

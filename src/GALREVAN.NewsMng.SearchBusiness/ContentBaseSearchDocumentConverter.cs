@@ -30,11 +30,8 @@ namespace GALREVAN.NewsMng.SearchBusiness
             {
                 doc.ParentIds = new List<string>() { item.ParentId.ToString() };
             }
-            var fieldToSearch = string.Empty;
-            fieldToSearch = "IsSearchable";
-            TryAddProps(doc.AdditionProperties, fieldToSearch, item.IsPublish);
-            fieldToSearch = "IsDeleted";
-            TryAddProps(doc.AdditionProperties, fieldToSearch, item.IsDeleted);
+            TryAddProps(doc.AdditionProperties, "IsSearchable", item.IsPublish);
+            TryAddProps(doc.AdditionProperties, "IsDeleted", item.IsDeleted);
             TryAddProps(doc.AdditionProperties, nameof(item.ImageUrl), item.ImageUrl);
             TryAddProps(doc.AdditionProperties, nameof(item.ParentId), item.ParentId);
             TryAddProps(doc.AdditionProperties, nameof(item.CompletePath), item.CompletePath);
@@ -72,8 +69,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
 
         public override async Task<T> ConvertToObject(SearchDocumentResponseModel document)
         {
-            Type t = typeof(T);
-            T item = (T)Activator.CreateInstance(t);
+            T item = (T)Activator.CreateInstance(typeof(T));
             if (item is IIdEntity)
             {
                 try

@@ -27,10 +27,8 @@ namespace GALREVAN.PortalMng.SearchBusiness
             base.BuildAdditionProperties(doc, item);
 
             var props = doc.AdditionProperties;
-            var keyTmp = string.Empty;
 
             // Build breadcrumb
-            keyTmp = "CategoryBreadcrumb";
             var categoryBreadcrumbs = new List<PortalCategoryBreadcrumbModel>();
             var articleCategoryRelations = _articleCategoryRelationRepository.ListAllAsync(item.ApplicationId,
                 new ArticleObjectRelationQueryModel { ArticleIds = (new[] { item.Id }) }).GetAwaiter().GetResult();
@@ -53,7 +51,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
                 }
             }
 
-            TryAddProps(props, keyTmp, categoryBreadcrumbs);
+            TryAddProps(props, "CategoryBreadcrumb", categoryBreadcrumbs);
         }
     }
 }

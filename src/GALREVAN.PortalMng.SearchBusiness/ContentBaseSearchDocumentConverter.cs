@@ -12,13 +12,8 @@ namespace GALREVAN.PortalMng.SearchBusiness
         {
             base.BuildAdditionProperties(doc, item);
             var props = doc.AdditionProperties;
-            var keyTmp = string.Empty;
-
-            keyTmp = "IsSearchable";
-            TryAddProps(props, keyTmp, item.IsPublish);
-            
-            keyTmp = "IsDeleted";
-            TryAddProps(props, keyTmp, item.IsDeleted);
+            TryAddProps(props, "IsSearchable", item.IsPublish);
+            TryAddProps(props, "IsDeleted", item.IsDeleted);
         }
 
         protected override string BuildSearchKeyword(SearchDocument document, T item)

@@ -285,11 +285,6 @@ namespace GALREVAN.Framework.ElasticSearch
         {
             return key.Trim();
         }
-
-        public static string SerializeToString(this Elasticsearch.Net.IElasticsearchSerializer serializer, object data)
-        {
-            return Elasticsearch.Net.ElasticsearchSerializerExtensions.SerializeToString(serializer, data);
-        }
     }
 }
 

@@ -25,7 +25,6 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
             simpleQuery = simpleQuery && new TermQuery() { Field = Infer.Field<SearchDocument>(x => x.Suffix("originalType").Suffix("keyword")), Value = originalType };
             var sorting = BuildSimpleSort(query.Sort);
             var searchIndex = new SearchRequest<SearchDocument>(ElasticUtils.BuildIndexName(settings)) { Query = simpleQuery, Sort = sorting };
-            var payload = elastic.RequestResponseSerializer.SerializeToString(searchIndex);
             var result = await elastic.GetPagedAsync<SearchDocumentResponseModel>(searchIndex, query);
             return result;
         }
@@ -37,7 +36,6 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
             simpleQuery = simpleQuery && new TermQuery() { Field = Infer.Field<SearchDocument>(x => x.Suffix("originalType").Suffix("keyword")), Value = originalType };
             var sorting = BuildSimpleSort(query.Sort);
             var searchIndex = new SearchRequest<SearchDocument>(ElasticUtils.BuildIndexName(settings)) { Query = simpleQuery, Sort = sorting };
-            var payload = elastic.RequestResponseSerializer.SerializeToString(searchIndex);
             var result = await elastic.GetPagedAsync<SearchDocumentResponseModel>(searchIndex, query);
             return result;
         }
@@ -122,8 +120,6 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
         public static QueryContainer BuildBaseSimpleQuery(Guid applicationId, NodeBaseQueryModel query)
         {
             QueryContainer searchQuery = null;
-
-            var minimumShouldMatch = MinimumShouldMatch.Percentage(75);
 
             searchQuery = searchQuery && new TermQuery()
             {
@@ -602,8 +598,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
             var qs = new List<QueryContainer>();
             foreach (var item in metadataFilterQuery.Filters)
             {
-                var qStructer = item.BuildMetadataFilterObjectExpression(queryMinimumShouldMatch);
-                qs.Add(qStructer);
+                qs.Add(item.BuildMetadataFilterObjectExpression(queryMinimumShouldMatch));
             }
 
             if (metadataFilterQuery.LinkCombineOperators == "AND")
