@@ -85,7 +85,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             {
                 try
                 {
-                    ((BaseApplicationEntity)(object)item).ApplicationId = Guid.Parse(document.ApplicationId);
+                    item.ApplicationId = Guid.Parse(document.ApplicationId);
                 }
                 catch
                 {
@@ -110,7 +110,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
 
             if (item is IACLBaseEntity)
             {
-                ((BaseACLEntity)(object)item).ACLObject = document.ACLObject;
+                item.ACLObject = document.ACLObject;
             }
 
             if (item is ILabelObjectsEntity)
@@ -120,7 +120,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
 
             if (item is IACLBaseEntity itemBase && itemBase?.ACLObject != null)
             {
-                ((BaseACLEntity)(object)item).ACLObject = document.ACLObject;
+                item.ACLObject = document.ACLObject;
             }
 
             if (item is IContentEntity contentProp && !string.IsNullOrEmpty(document.Content))
@@ -135,7 +135,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
 
             if (item is ITitleEntity && !string.IsNullOrWhiteSpace(document.Title))
             {
-                ((ContentBaseModel)(object)item).Title = document.Title;
+                item.Title = document.Title;
             }
 
             if (item is ICodeEntity codeProp)
@@ -151,116 +151,116 @@ namespace GALREVAN.NewsMng.SearchBusiness
             #region BaseApplicationEntity
             if (document.AdditionProperties.TryGetValue(nameof(item.Title), out object title) && !string.IsNullOrEmpty(title.ToString()))
             {
-                ((ContentBaseModel)(object)item).Title = title.ToString();
+                item.Title = title.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.ParentId), out object parentId) && Guid.TryParse(parentId.ToString(), out Guid mParentId))
             {
-                ((ContentBaseModel)(object)item).ParentId = mParentId;
+                item.ParentId = mParentId;
             }
             if (document.AdditionProperties.TryGetValue(nameof(item.Type), out object type) && !string.IsNullOrEmpty(type.ToString()))
             {
-                ((ContentBaseModel)(object)item).Type = type.ToString();
+                item.Type = type.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.CompletePath), out object completePath) && !string.IsNullOrEmpty(completePath.ToString()))
             {
-                ((ContentBaseModel)(object)item).CompletePath = completePath.ToString();
+                item.CompletePath = completePath.ToString();
             }
             if (document.AdditionProperties.TryGetValue(nameof(item.CompleteCode), out object completeCode) && !string.IsNullOrEmpty(completeCode.ToString()))
             {
-                ((ContentBaseModel)(object)item).CompleteCode = completeCode.ToString();
+                item.CompleteCode = completeCode.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.CompleteName), out object completeName) && !string.IsNullOrEmpty(completeName.ToString()))
             {
-                ((ContentBaseModel)(object)item).CompleteName = completeName.ToString();
+                item.CompleteName = completeName.ToString();
             }
 
 
 
             if (document.AdditionProperties.TryGetValue(nameof(item.SeoUri), out object seoUri) && !string.IsNullOrEmpty(seoUri.ToString()))
             {
-                ((ContentBaseModel)(object)item).SeoUri = seoUri.ToString();
+                item.SeoUri = seoUri.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.SeoTitle), out object seoTitle) && !string.IsNullOrEmpty(seoTitle.ToString()))
             {
-                ((ContentBaseModel)(object)item).SeoTitle = seoTitle.ToString();
+                item.SeoTitle = seoTitle.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.SeoDescription), out object seoDescription) && !string.IsNullOrEmpty(seoDescription.ToString()))
             {
-                ((ContentBaseModel)(object)item).SeoDescription = seoDescription.ToString();
+                item.SeoDescription = seoDescription.ToString();
             }
             if (document.AdditionProperties.TryGetValue(nameof(item.SeoKeywords), out object seoKeywords) && !string.IsNullOrEmpty(seoKeywords.ToString()))
             {
-                ((ContentBaseModel)(object)item).SeoKeywords = seoKeywords.ToString();
+                item.SeoKeywords = seoKeywords.ToString();
             }
             if (document.AdditionProperties.TryGetValue(nameof(item.IsPublish), out object isPublish) && bool.TryParse(isPublish.ToString(), out bool mIsPublish))
             {
-                ((ContentBaseModel)(object)item).IsPublish = mIsPublish;
+                item.IsPublish = mIsPublish;
             }
 
 
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PublishOnDate), out object publishOnDate) && DateTime.TryParse(publishOnDate.ToString(), out DateTime mPublishOnDate))
             {
-                ((ContentBaseModel)(object)item).PublishOnDate = mPublishOnDate;
+                item.PublishOnDate = mPublishOnDate;
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PublishStartDate), out object publishStartDate) && DateTime.TryParse(publishStartDate.ToString(), out DateTime mPublishStartDate))
             {
-                ((ContentBaseModel)(object)item).PublishStartDate = mPublishStartDate;
+                item.PublishStartDate = mPublishStartDate;
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PublishEndDate), out object publishEndDate) && DateTime.TryParse(publishEndDate.ToString(), out DateTime mPublishEndDate))
             {
-                ((ContentBaseModel)(object)item).PublishEndDate = mPublishEndDate;
+                item.PublishEndDate = mPublishEndDate;
             }
 
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PageContentId), out object pageContentId) && Guid.TryParse(pageContentId.ToString(), out Guid mPageContentId))
             {
-                ((ContentBaseModel)(object)item).PageContentId = mPageContentId;
+                item.PageContentId = mPageContentId;
             }
             if (document.AdditionProperties.TryGetValue(nameof(item.PageContentCode), out object pageContentCode) && !string.IsNullOrEmpty(pageContentCode.ToString()))
             {
-                ((ContentBaseModel)(object)item).PageContentCode = pageContentCode.ToString();
+                item.PageContentCode = pageContentCode.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PageContentName), out object pageContentName) && !string.IsNullOrEmpty(pageContentName.ToString()))
             {
-                ((ContentBaseModel)(object)item).PageContentName = pageContentName.ToString();
+                item.PageContentName = pageContentName.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.PageContentUri), out object pageContentUri) && !string.IsNullOrEmpty(pageContentUri.ToString()))
             {
-                ((ContentBaseModel)(object)item).PageContentUri = pageContentUri.ToString();
+                item.PageContentUri = pageContentUri.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue(nameof(item.Order), out object order) && int.TryParse(order.ToString(), out int mOrder))
             {
-                ((ContentBaseModel)(object)item).Order = mOrder;
+                item.Order = mOrder;
             }
 
             if (document.AdditionProperties.TryGetValue("CreatedByUserId", out object createdByUserId) && Guid.TryParse(createdByUserId.ToString(), out Guid mCreatedByUserId))
             {
-                ((BaseEntity)(object)item).CreatedByUserId = mCreatedByUserId;
+                item.CreatedByUserId = mCreatedByUserId;
             }
             if (document.AdditionProperties.TryGetValue("CreatedOnDate", out object createdOnDate) && DateTime.TryParse(createdOnDate.ToString(), out DateTime mCreatedOnDate))
             {
-                ((BaseEntity)(object)item).CreatedOnDate = mCreatedOnDate;
+                item.CreatedOnDate = mCreatedOnDate;
             }
 
             if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out object lastModifiedOnDate) && DateTime.TryParse(lastModifiedOnDate.ToString(), out DateTime mLastModifiedOnDate))
             {
-                ((BaseEntity)(object)item).LastModifiedOnDate = mLastModifiedOnDate;
+                item.LastModifiedOnDate = mLastModifiedOnDate;
             }
 
             if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out object lastModifiedByUserId) && Guid.TryParse(lastModifiedByUserId.ToString(), out Guid mLastModifiedByUserId))
             {
-                ((BaseEntity)(object)item).LastModifiedByUserId = mLastModifiedByUserId;
+                item.LastModifiedByUserId = mLastModifiedByUserId;
             }
             #endregion
             return item;
