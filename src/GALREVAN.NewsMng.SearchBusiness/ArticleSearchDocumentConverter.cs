@@ -145,9 +145,9 @@ public class ArticleSearchDocumentConverter :
 
         if (relatedEvents != null && relatedEvents.Any())  allCategoriesCode.AddRange(relatedEvents.Where(x => x.IsPublish.GetValueOrDefault()).Select(x => x.ObjectCode.ToLower()).ToList());
 
-        var relatedHightlightCategories = item.GetRelatedHighLightCategories();
-        TryAddProps(props, "RelatedHightLightCategory", relatedHightlightCategories);
-        if (relatedHightlightCategories != null && relatedHightlightCategories.Any())  allCategoriesCode.AddRange(relatedHightlightCategories.Where(x => x.IsPublish.GetValueOrDefault()).Select(x => x.ObjectCode.ToLower()).ToList());
+        var relatedHighlightCategories = item.GetRelatedHighLightCategories();
+        TryAddProps(props, "RelatedHightLightCategory", relatedHighlightCategories);
+        if (relatedHighlightCategories != null && relatedHighlightCategories.Any())  allCategoriesCode.AddRange(relatedHighlightCategories.Where(x => x.IsPublish.GetValueOrDefault()).Select(x => x.ObjectCode.ToLower()).ToList());
 
         if (allCategoriesCode != null && allCategoriesCode.Any())
         {

@@ -16,22 +16,19 @@ namespace GALREVAN.NewsMng.SearchBusiness.Helpers
                 foreach (IDictionary<string, object> item in (System.Collections.IEnumerable)value)
                 {
                     var entity = new ArticleObjectRelation();
-                    {
-                        entity.ArticleId = GetGuidValueOrDefault(item, "articleId") ?? Guid.Empty;
-                        entity.ObjectId = GetGuidValueOrDefault(item, "objectId") ?? Guid.Empty;
-                        entity.ObjectCode = GetStringValueOrDefault(item, "objectCode");
-                        entity.RelationType = GetStringValueOrDefault(item, "relationType");
-                        entity.IsMainCategory = GetBoolValueOrDefault(item, "isMainCategory");
-                        entity.Order = GetIntValueOrDefault(item, "order", 9999);
-                        entity.IsPublish = GetBoolValueOrDefault(item, "isPublish");
-                        entity.PublishOnDate = GetDateTimeValueOrDefault(item, "publishOnDate");
-                        entity.PublishStartDate = GetDateTimeValueOrDefault(item, "publishStartDate");
-                        entity.PublishEndDate = GetDateTimeValueOrDefault(item, "publishEndDate");
-                        entity.Description = GetStringValueOrDefault(item, "description");
-                        entity.RelatedObj = GetRelatedObjValueOrDefault(item, "relatedObj");
-                        entity.RelatedObj2 = GetRelatedObjValueOrDefault(item, "relatedObj2");
-                    }
-                    ;
+                    entity.ArticleId = GetGuidValueOrDefault(item, "articleId") ?? Guid.Empty;
+                    entity.ObjectId = GetGuidValueOrDefault(item, "objectId") ?? Guid.Empty;
+                    entity.ObjectCode = GetStringValueOrDefault(item, "objectCode");
+                    entity.RelationType = GetStringValueOrDefault(item, "relationType");
+                    entity.IsMainCategory = GetBoolValueOrDefault(item, "isMainCategory");
+                    entity.Order = GetIntValueOrDefault(item, "order", 9999);
+                    entity.IsPublish = GetBoolValueOrDefault(item, "isPublish");
+                    entity.PublishOnDate = GetDateTimeValueOrDefault(item, "publishOnDate");
+                    entity.PublishStartDate = GetDateTimeValueOrDefault(item, "publishStartDate");
+                    entity.PublishEndDate = GetDateTimeValueOrDefault(item, "publishEndDate");
+                    entity.Description = GetStringValueOrDefault(item, "description");
+                    entity.RelatedObj = GetRelatedObjValueOrDefault(item, "relatedObj");
+                    entity.RelatedObj2 = GetRelatedObjValueOrDefault(item, "relatedObj2");
 
                     result.Add(entity);
                 }

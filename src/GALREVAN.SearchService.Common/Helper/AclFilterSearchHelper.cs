@@ -27,7 +27,7 @@ namespace GALREVAN.SearchService.Common.Helper
                 searchQueryList.Add(emptyAclFilter);
             }
 
-            var boolQuery = new NestedQuery()
+            var nestedQuery = new NestedQuery()
             {
                 Name = "acl_item_query",
                 Path = Infer.Field<SearchDocument>(x => x.ACLObject),
@@ -37,7 +37,7 @@ namespace GALREVAN.SearchService.Common.Helper
                 }
             };
 
-            return boolQuery;
+            return nestedQuery;
         }
 
         public static List<QueryContainer> BuildRoleOwnerSearchQuery(IEnumerable<string> queryRoles, IEnumerable<string> queryUsers)
