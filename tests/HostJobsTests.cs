@@ -4,9 +4,12 @@ using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.NewsMng.Entities;
 using GALREVAN.Portal.Common;
+using GALREVAN.PortalMng.Business.Models;
 using Mapster;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace GALREVAN.NewsMng.SearchBusiness.Tests
@@ -115,6 +118,21 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
             await host.Cms.SaveArticleAsync(host.App, article, edited);
             Assert.Equal(new[] { "GET /?refresh=true", "GET /sport?refresh=true", "GET /story?refresh=true", "POST /view/NewsCategoryMostRead?refresh=true&categoryCode=sport" }, await CacheRequests(host));
             Assert.False((await Indexed(host, article)).IsPublish);
+        }
+
+        [Fact]
+        public async Task CacheRefreshGivesUpOnASilentCacheHost()
+        {
+            using var host = new TestHost();
+            using var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var settings = new PortalSetting { CacheHost = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}", CacheQueryParams = "?refresh=true" };
+
+            var requests = Task.WhenAll(
+                host.Get<NewsInterceptors.GenerateHtmlArticleAfterSavedInterceptor>().ActionRequest("/story", host.App, settings),
+                host.Get<NewsInterceptors.GenerateHtmlArticleRelationAfterSavedInterceptor>().ActionRequest("/sport", host.App, settings),
+                host.Get<NewsInterceptors.GenerateHtmlArticleRelationAfterDeleteInterceptor>().ActionViewRequest("/view/NewsCategoryMostRead", host.App, settings, ""));
+            Assert.Same(requests, await Task.WhenAny(requests, Task.Delay(TimeSpan.FromMinutes(1))));
         }
     }
 }

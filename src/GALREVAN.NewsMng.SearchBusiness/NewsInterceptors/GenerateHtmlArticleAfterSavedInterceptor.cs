@@ -24,7 +24,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
         public GenerateHtmlArticleAfterSavedInterceptor(HttpClient httpClient, IPortalSettingService portalSettingService, ICategoryRepository categoryRepository, IArticleRepository articleRepository)
         {
             _httpClient = httpClient;
-            _httpClient.Timeout = TimeSpan.FromSeconds(30000);
+            _httpClient.Timeout = TimeSpan.FromSeconds(30);
             _portalSettingService = portalSettingService;
             _categoryRepository = categoryRepository;
             _articleRepository = articleRepository;

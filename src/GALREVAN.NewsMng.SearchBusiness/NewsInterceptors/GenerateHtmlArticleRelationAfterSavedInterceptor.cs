@@ -30,7 +30,7 @@ namespace GALREVAN.NewsMng.SearchBusiness.NewsInterceptors
         public GenerateHtmlArticleRelationAfterSavedInterceptor(HttpClient httpClient, IPortalSettingService portalSettingService, INodeRepository nodeRepository)
         {
             _httpClient = httpClient;
-            _httpClient.Timeout = TimeSpan.FromSeconds(30000);
+            _httpClient.Timeout = TimeSpan.FromSeconds(30);
             _portalSettingService = portalSettingService;
             _nodeRepository = nodeRepository;
         }
