@@ -2,6 +2,8 @@ using GALREVAN.FileManagementService.Business;
 using GALREVAN.NewsMng.Business;
 using GALREVAN.NewsMng.Business.Models;
 using GALREVAN.SearchService.Business;
+using GALREVAN.SearchService.Entities;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace GALREVAN.NewsMng.SearchBusiness.Tests
@@ -86,6 +88,27 @@ namespace GALREVAN.NewsMng.SearchBusiness.Tests
             await host.Get<IContentBaseIndexer<ArticleBaseModel, ArticleQueryModel>>().DeleteIndexed(host.App, Guid.NewGuid());
             Assert.Single(host.Errors);
             Assert.Equal(1, await IndexedArticles(host, host.App));
+        }
+
+        [Fact]
+        public async Task BulkIndexFailureFailsTheJob()
+        {
+            using var host = new TestHost();
+            var article = host.Article("Story");
+            var indexer = new ArticleIndexer(new FailingSearchService(), host.Get<IContentBaseRepository<ArticleBaseModel, ArticleQueryModel>>(), host.Get<ILogger<ArticleIndexer>>());
+
+            await Assert.ThrowsAsync<HttpRequestException>(() => indexer.IndexList(host.App, new[] { article }));
+            await Assert.ThrowsAsync<HttpRequestException>(() => indexer.IndexByApplication(host.App));
+        }
+
+        // A search service whose node drops every request.
+        private sealed class FailingSearchService : ISearchObjectService<ArticleBaseModel>
+        {
+            private static Task<T> Down<T>() => Task.FromException<T>(new HttpRequestException("search service down"));
+            public Task<SearchDocumentResponseModel> IndexAsync(Guid applicationId, ArticleBaseModel item) => Down<SearchDocumentResponseModel>();
+            public Task<IEnumerable<SearchDocumentResponseModel>> IndexAsync(Guid applicationId, IEnumerable<ArticleBaseModel> items) => Down<IEnumerable<SearchDocumentResponseModel>>();
+            public Task<string> DeleteAsync(Guid applicationId, Guid id) => Down<string>();
+            public Task<long?> DeleteAllAsync(string applicationId) => Down<long?>();
         }
     }
 }

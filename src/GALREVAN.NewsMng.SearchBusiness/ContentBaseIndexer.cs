@@ -54,6 +54,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             catch (Exception e)
             {
                 Logger.LogError(e, "FailedToIndex" + typeof(T).ToString());
+                throw;
             }
         }
 
@@ -95,6 +96,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
             catch (Exception e)
             {
                 Logger.LogError(e, "Failed to index the " + typeof(T).ToString() + ".");
+                throw;
             }
 
             Logger.LogInformation("Finish indexing " + typeof(T).ToString() + ".");
@@ -113,6 +115,7 @@ namespace GALREVAN.NewsMng.SearchBusiness
                 Logger.LogError(e, $"Failed to index the {typeof(T).ToString()}. " +
                     $"Current page: {queryModel.CurrentPage ?? 1}, " +
                     $"page size {queryModel.PageSize}.");
+                throw;
             }
 
             Logger.LogInformation($"Finish indexing {typeof(T).ToString()}. " +

@@ -51,6 +51,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
             catch (Exception e)
             {
                 Logger.LogError(e, "FailedToIndex" + typeof(T).ToString());
+                throw;
             }
         }
 
@@ -94,6 +95,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
             catch (Exception e)
             {
                 Logger.LogError(e, "Failed to index the " + typeof(T).ToString() + ".");
+                throw;
             }
             this.Logger.LogInformation("Finish indexing " + typeof(T).ToString() + ".");
         }
@@ -112,6 +114,7 @@ namespace GALREVAN.PortalMng.SearchBusiness
                     "" + (queryModel.CurrentPage ?? 1) +
                     ", " +
                     "page size " + queryModel.PageSize + ".");
+                throw;
             }
             this.Logger.LogInformation(
                 "Finish indexing " + typeof(T).ToString() + ". Current page: " +
